@@ -30,8 +30,8 @@ namespace PrinoVex.Recovery.NTFSPartition
         private string partitionLetter;
         private string partitionType;
         private string partitionSizeinGB;
-        private string partitionOffset;
-        private string partitionSizeinBytes;
+        internal string partitionOffset;
+        internal string partitionSizeinBytes;
         private string freeSize;
 
         public string Model
