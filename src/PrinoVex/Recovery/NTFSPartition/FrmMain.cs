@@ -41,6 +41,9 @@ namespace PrinoVex.Recovery.NTFSPartition
             m_withDel.Text = "With deleted files";
             m_format.Text = "Formatted partition";
             m_withoutDel.Checked = true;
+            m_withoutDel.Tag = Message.WITHOUTDEL;
+            m_withDel.Tag = Message.WITHDEL;
+            m_format.Tag = Message.FORMAT;
             m_withoutDel.AutoSize = m_withDel.AutoSize = m_format.AutoSize = true;
             actions.Controls.AddRange(new Control[] { m_withoutDel, m_withDel, m_format });
             AddButton(actions, "Recover", delegate { RecoverPartition(); });
@@ -65,7 +68,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 
         public string Mode
         {
-            get { return m_format.Checked ? Message.FORMAT : m_withDel.Checked ? Message.WITHDEL : Message.WITHOUTDEL; }
+            get { return (string)(m_format.Checked ? m_format.Tag : m_withDel.Checked ? m_withDel.Tag : m_withoutDel.Tag); }
         }
 
         public PartitionData CurrentPartition

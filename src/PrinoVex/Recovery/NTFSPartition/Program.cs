@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
+
+[assembly: InternalsVisibleTo("Recovery.Tests")]
 
 namespace PrinoVex.Recovery.NTFSPartition
 {

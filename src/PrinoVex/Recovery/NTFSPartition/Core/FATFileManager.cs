@@ -324,6 +324,12 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             }
                             else
                             {
+                                if (NodeDt == null && (STEntry.FileAttributes & 8) != 8)
+                                {
+                                    NodeDt = new DirectoryTable();
+                                    NodeDt.m_ParentNode = thrdrootnode;
+                                    objT.setNodeData(m_SequenceNo++.ToString(), m_objdtFiles.TableName, true);
+                                }
                                 if ((STEntry.FileAttributes & 8) == 8 && STEntry.FileAttributes != 15)
                                 {
                                     NodeDt = new DirectoryTable();
