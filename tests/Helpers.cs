@@ -90,6 +90,15 @@ namespace Recovery.Tests
             return p_image;
         }
 
+        public void Patch(string p_image, long p_offset, params byte[] p_bytes)
+        {
+            using (FileStream image = File.OpenWrite(Path.Combine(Folder, p_image)))
+            {
+                image.Position = p_offset;
+                image.Write(p_bytes, 0, p_bytes.Length);
+            }
+        }
+
         public Disk Add(byte p_type, string p_image)
         {
             m_parts.Add(new KeyValuePair<byte, string>(p_type, p_image));
@@ -173,6 +182,7 @@ namespace Recovery.Tests
 
         public static FrmMain Start()
         {
+            Directory.CreateDirectory(Path.Combine(Application.StartupPath, "temp/sys_hdd_rec"));
             FrmMain main = new FrmMain();
             main.Show();
             Application.DoEvents();

@@ -93,7 +93,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         }
 
         //The scan thread calls these; each does its work on the window's thread
-        private void onWindowThread(MethodInvoker p_work)
+        private void onWindowThread(MethodInvoker p_work, bool p_wait = true)
         {
             if (IsDisposed || Disposing)
             {
@@ -101,9 +101,13 @@ namespace PrinoVex.Recovery.NTFSPartition
             }
             try
             {
-                if (InvokeRequired)
+                if (InvokeRequired && p_wait)
                 {
                     Invoke(p_work);
+                }
+                else if (InvokeRequired)
+                {
+                    BeginInvoke(p_work);
                 }
                 else
                 {
@@ -267,21 +271,28 @@ namespace PrinoVex.Recovery.NTFSPartition
             onWindowThread(delegate
             {
                 m_recovered++;
-                m_recoverLabel.Text = "Recovered " + m_recovered + " file(s)" + (String.IsNullOrEmpty(p_name) ? "" : ": " + p_name);
+                showRecovered(p_name);
             });
         }
 
-        //The recovery is over
+        //The recovery is over; the watcher thread does not wait, so it ends before the next recovery starts
         public void stopPgBar()
         {
             onWindowThread(delegate
             {
                 if (m_recoverPanel.Visible)
                 {
-                    m_recoverLabel.Text = "Recovery over: " + m_recovered + " file(s) recovered.";
                     m_stopRecover.Enabled = false;
+                    showRecovered(null);
                 }
-            });
+            }, false);
+        }
+
+        private void showRecovered(string p_name)
+        {
+            m_recoverLabel.Text = m_stopRecover.Enabled
+                ? "Recovered " + m_recovered + " file(s)" + (String.IsNullOrEmpty(p_name) ? "" : ": " + p_name)
+                : "Recovery over: " + m_recovered + " file(s) recovered.";
         }
 
         public void previewFile(string p_path)

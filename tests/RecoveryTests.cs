@@ -1,0 +1,130 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using PrinoVex.Recovery.NTFSPartition;
+using Xunit;
+using Message = PrinoVex.Recovery.NTFSPartition.Message;
+
+namespace Recovery.Tests
+{
+    public class RecoveryTests
+    {
+        private readonly Disk m_disk = new Disk();
+        private FrmMain main;
+
+        //A FAT32 volume with a text file, a file over many clusters, a fragmented one and a deleted one
+        private PartitionData ScanFat32(string p_mode)
+        {
+            m_disk.Write("notes.txt", System.Text.Encoding.ASCII.GetBytes("Some notes to preview.\n"));
+            m_disk.Write("big.bin", Disk.Bytes(300000, 5));
+            m_disk.Write("hole.bin", Disk.Bytes(2000, 6));
+            m_disk.Write("after.bin", Disk.Bytes(2000, 7));
+            m_disk.Write("frag.bin", Disk.Bytes(6000, 8));
+            m_disk.Write("gone.bin", Disk.Bytes(3000, 9));
+            m_disk.Fat32("fat.img", "FILES", "mcopy hole.bin after.bin ::/", "mdel ::/hole.bin");
+            // The next free cluster goes back to the start, so frag.bin fills the hole and goes on after after.bin
+            m_disk.Patch("fat.img", 512 + 492, 2, 0, 0, 0);
+            m_disk.Mtools("fat.img", "mcopy frag.bin notes.txt big.bin gone.bin ::/", "mdel ::/gone.bin");
+            m_disk.Add(0x0C, "fat.img").Build();
+            main = Ui.Start();
+            return Ui.Scan(main, 0, p_mode);
+        }
+
+        private static List<DataRow> Rows(PartitionData p_data, params string[] p_names)
+        {
+            Ui.Browse(p_data, "FILES(C:)");
+            DataGridView grid = p_data.m_filelistGrid.DataGrid;
+            foreach (DataGridViewRow row in grid.Rows)
+            {
+                row.Selected = p_names.Contains(row.Cells["File Name"].Value.ToString());
+            }
+            return PartitionData.SelectedRows(grid);
+        }
+
+        private static T OpenForm<T>() where T : Form
+        {
+            return Application.OpenForms.OfType<T>().LastOrDefault();
+        }
+
+        private static void Recover(PartitionData p_data, List<DataRow> p_rows, string p_folder, FrmSearch p_search = null)
+        {
+            p_data.recoverRows(p_rows, p_folder, p_search);
+            Label status = Ui.Controls<Label>(p_data).Single(l => l.Text.StartsWith("Recover"));
+            Ui.PumpUntil(() => status.Text.StartsWith("Recovery over"));
+            System.Threading.Thread.Sleep(100);
+        }
+
+        [Fact]
+        public void PreviewWritesTheFileUnderTempAndShowsIt()
+        {
+            PartitionData data = ScanFat32(Message.WITHOUTDEL);
+            Rows(data, "NOTES.TXT");
+            data.RecoverContextStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Preview").PerformClick();
+            string written = Path.Combine(Application.StartupPath, "temp/sys_hdd_rec/tempery.prinovex.files.NOTES.TXT");
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "notes.txt")), File.ReadAllBytes(written));
+            Assert.Equal("Some notes to preview.\n", Ui.Controls<TextBox>(OpenForm<FrmPreview>()).Single().Text);
+            main.Close();
+        }
+
+        [Fact]
+        public void RecoversChainedFragmentedAndDeletedFilesWithTheirDates()
+        {
+            PartitionData data = ScanFat32(Message.WITHDEL);
+            List<DataRow> rows = Rows(data, "BIG.BIN", "FRAG.BIN", "_ONE.BIN");
+            string folder = Path.Combine(m_disk.Folder, "out");
+            Directory.CreateDirectory(folder);
+            Recover(data, rows, folder);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "big.bin")), File.ReadAllBytes(Path.Combine(folder, "BIG.BIN")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "frag.bin")), File.ReadAllBytes(Path.Combine(folder, "FRAG.BIN")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "gone.bin")), File.ReadAllBytes(Path.Combine(folder, "_ONE.BIN")));
+            Assert.Equal((DateTime)rows[0]["Modification Date"], File.GetLastWriteTime(Path.Combine(folder, "BIG.BIN")));
+            Assert.Contains("Recovery over: 3 file(s)", Ui.Controls<Label>(data).Select(l => l.Text).First(t => t.StartsWith("Recover")));
+            main.Close();
+        }
+
+        [Fact]
+        public void StopEndsARecoveryAndTheNextRunsAgain()
+        {
+            PartitionData data = ScanFat32(Message.WITHOUTDEL);
+            List<DataRow> rows = Rows(data, "BIG.BIN", "NOTES.TXT");
+            string folder = Path.Combine(m_disk.Folder, "out");
+            Directory.CreateDirectory(folder);
+            Button stop = Ui.Controls<Button>(data).Single(b => b.Text == "Stop");
+            Label status = stop.Parent.Controls.OfType<Label>().Single();
+            Timer press = new Timer();
+            press.Interval = 1;
+            press.Tick += delegate { if (status.Text.StartsWith("Recovered 1")) { press.Stop(); stop.PerformClick(); } };
+            press.Start();
+            Assert.Equal("NOTES.TXT", rows[0]["File Name"]);
+            Recover(data, rows, folder);
+            Assert.True(new FileInfo(Path.Combine(folder, "BIG.BIN")).Length < 300000);
+            Recover(data, rows, folder);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "big.bin")), File.ReadAllBytes(Path.Combine(folder, "BIG.BIN")));
+            main.Close();
+        }
+
+        [Fact]
+        public void SearchFindsFilesByPartOfTheNameAndRecoversThem()
+        {
+            PartitionData data = ScanFat32(Message.WITHOUTDEL);
+            FrmSearch search = new FrmSearch(data);
+            search.Show();
+            Assert.Single(Ui.Answering(DialogResult.OK, search.Search));
+            Assert.Null(search.m_results.DataSource);
+            search.m_fileName.Text = "ag.b";
+            search.Search();
+            Assert.Equal(new[] { "FRAG.BIN" }, search.m_results.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["File Name"].Value));
+            search.m_results.Rows[0].Selected = true;
+            data.previewRow(PartitionData.SelectedRows(search.m_results), search);
+            Assert.Contains("FRAG.BIN", OpenForm<FrmPreview>().Text);
+            string folder = Path.Combine(m_disk.Folder, "out");
+            Directory.CreateDirectory(folder);
+            Recover(data, PartitionData.SelectedRows(search.m_results), folder, search);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "frag.bin")), File.ReadAllBytes(Path.Combine(folder, "FRAG.BIN")));
+            main.Close();
+        }
+    }
+}
