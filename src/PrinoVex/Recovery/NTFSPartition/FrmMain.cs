@@ -151,7 +151,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         private void TabStripItemClosing(TabStripItemClosingEventArgs e)
         {
             PartitionData data = (PartitionData)e.Item.Controls[0];
-            if (data.Scanning && !data.m_objFAT.Stop(true))
+            if (data.Scanning && !data.pgCtrl.StopScan())
             {
                 e.Cancel = true;
             }

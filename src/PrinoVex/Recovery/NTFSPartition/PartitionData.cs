@@ -15,6 +15,7 @@ namespace PrinoVex.Recovery.NTFSPartition
     public class PartitionData : UserControl
     {
         public FATFileManager m_objFAT;
+        public NTFSFileManager m_objNTFS;
         public DriveInformation m_PartitionInfo;
         public DataTable m_dtFiles;
         public TreeView m_treeView = new TreeView();
@@ -83,6 +84,11 @@ namespace PrinoVex.Recovery.NTFSPartition
         //Starts the scan of the partition on its own thread
         public bool ScanPartition()
         {
+            if (m_PartitionInfo.Type == "NTFS")
+            {
+                m_objNTFS = new NTFSFileManager(m_dtFiles, this);
+                return m_objNTFS.ScanPartition(m_PartitionInfo.Name, DriveName, partoffset, m_treeView, m_filelistGrid.DataGrid, m_mode != Message.WITHOUTDEL, m_PartitionInfo.partitionSizeinBytes);
+            }
             m_objFAT = new FATFileManager(m_dtFiles, this);
             return m_objFAT.ScanPartition(m_PartitionInfo.Name, DriveName, partoffset, m_treeView, m_filelistGrid.DataGrid, m_mode != Message.WITHOUTDEL, m_PartitionInfo.partitionSizeinBytes);
         }

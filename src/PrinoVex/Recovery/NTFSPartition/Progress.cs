@@ -45,7 +45,17 @@ namespace PrinoVex.Recovery.NTFSPartition
         //Adds what the scanner read last to the share of the partition read
         public void TotalRead(FATFileManager p_objFAT)
         {
-            m_bytesRead += p_objFAT.m_TotalBytesRead;
+            addRead(p_objFAT.m_TotalBytesRead);
+        }
+
+        public void TotalRead(NTFSFileManager p_objNTFS)
+        {
+            addRead(p_objNTFS.m_TotalBytesRead);
+        }
+
+        private void addRead(UInt64 p_bytes)
+        {
+            m_bytesRead += p_bytes;
             UInt64 size = Math.Max(1UL, Convert.ToUInt64(m_objPartData.SizeofPartition));
             m_bar.Value = (int)Math.Min(100UL, m_bytesRead * 100 / size);
         }
@@ -76,12 +86,10 @@ namespace PrinoVex.Recovery.NTFSPartition
             p_objPartData.enabledlg();
         }
 
-        private void StopScan()
+        //Asks, and stops the scan on Yes
+        internal bool StopScan()
         {
-            if (objFAT != null)
-            {
-                objFAT.Stop(true);
-            }
+            return objFAT != null ? objFAT.Stop(true) : m_objPartData.m_objNTFS.Stop(true);
         }
 
         protected override void OnFormClosing(FormClosingEventArgs e)

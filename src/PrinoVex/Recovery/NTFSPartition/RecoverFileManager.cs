@@ -664,7 +664,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 					{
                         if (!m_useWMI)
                         {
-                            moveptr(mdriveHandle, (Convert.ToUInt64(m_partoffset) + 512));
+                            moveptr(mdriveHandle, Convert.ToUInt64(m_partoffset));
                         }
 						
 						BOOTSECTOR m_bootStruct = new BOOTSECTOR();
@@ -683,11 +683,11 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                            if (m_useWMI)
                            {
-                                readObj = new ReadByteData(m_partName, fileindex, m_partData, extractFlag, t_Path, (Convert.ToUInt64(m_partoffset) + 512));
+                                readObj = new ReadByteData(m_partName, fileindex, m_partData, extractFlag, t_Path, Convert.ToUInt64(m_partoffset));
                            }
                            else
                            {
-                               readObj = new ReadByteData(m_driveName, fileindex, m_partData, extractFlag, t_Path, (Convert.ToUInt64(m_partoffset) + 512));
+                               readObj = new ReadByteData(m_driveName, fileindex, m_partData, extractFlag, t_Path, Convert.ToUInt64(m_partoffset));
                            }
 							
 							lock(this)
@@ -1253,7 +1253,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                          {
                              if (!m_useWMI)
                              {
-                                 moveptr(mdriveHandle, (Convert.ToUInt64(m_partoffset) + 512));
+                                 moveptr(mdriveHandle, Convert.ToUInt64(m_partoffset));
                              }
 
                              BOOTSECTOR m_bootStruct = new BOOTSECTOR();
@@ -1271,11 +1271,11 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                                  if (m_useWMI)
                                  {
-                                     readObj = new ReadByteData(m_partName, fileindex, obj, false, t_Path, (Convert.ToUInt64(m_partoffset) + 512));
+                                     readObj = new ReadByteData(m_partName, fileindex, obj, false, t_Path, Convert.ToUInt64(m_partoffset));
                                  }
                                  else
                                  {
-                                     readObj = new ReadByteData(m_driveName, fileindex, obj, false, t_Path, (Convert.ToUInt64(m_partoffset) + 512));
+                                     readObj = new ReadByteData(m_driveName, fileindex, obj, false, t_Path, Convert.ToUInt64(m_partoffset));
                                  }
 
                                  lock (this)
