@@ -180,9 +180,20 @@ namespace Recovery.Tests
             return texts;
         }
 
+        //The lines the last preview window shows
+        public static string PreviewText()
+        {
+            return string.Join("\n", Controls<ListBox>(Application.OpenForms.OfType<FrmPreview>().Last()).Single().Items.Cast<string>());
+        }
+
         public static FrmMain Start()
         {
-            Directory.CreateDirectory(Path.Combine(Application.StartupPath, "temp/sys_hdd_rec"));
+            string temp = Path.Combine(Application.StartupPath, "temp/sys_hdd_rec");
+            if (Directory.Exists(temp))
+            {
+                Directory.Delete(temp, true);
+            }
+            Directory.CreateDirectory(temp);
             FrmMain main = new FrmMain();
             main.Show();
             Application.DoEvents();

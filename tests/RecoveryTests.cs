@@ -65,7 +65,7 @@ namespace Recovery.Tests
             data.RecoverContextStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Preview").PerformClick();
             string written = Path.Combine(Application.StartupPath, "temp/sys_hdd_rec/tempery.prinovex.files.NOTES.TXT");
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "notes.txt")), File.ReadAllBytes(written));
-            Assert.Equal("Some notes to preview.\n", Ui.Controls<TextBox>(OpenForm<FrmPreview>()).Single().Text);
+            Assert.Equal("Some notes to preview.\n", Ui.PreviewText());
             main.Close();
         }
 

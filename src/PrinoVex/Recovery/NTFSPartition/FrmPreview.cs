@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 
 namespace PrinoVex.Recovery.NTFSPartition
@@ -25,12 +26,12 @@ namespace PrinoVex.Recovery.NTFSPartition
             }
             catch (ArgumentException)
             {
-                TextBox text = new TextBox();
-                text.Multiline = true;
-                text.ReadOnly = true;
-                text.ScrollBars = ScrollBars.Both;
+                // Shown a line an item, lines broken at 120, and what is no printable text as dots: a text box lays out long text very slowly
+                ListBox text = new ListBox();
                 text.Font = new Font(FontFamily.GenericMonospace, 9);
-                text.Text = System.Text.Encoding.UTF8.GetString(content).Replace("\0", " ");
+                text.HorizontalScrollbar = true;
+                string shown = Regex.Replace(System.Text.Encoding.UTF8.GetString(content), "[^\t\r\n\x20-\x7E\u00A0-\u024F]", ".");
+                text.Items.AddRange(Regex.Replace(shown, "[^\r\n]{120}", "$0\n").Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None));
                 text.Dock = DockStyle.Fill;
                 Controls.Add(text);
             }
