@@ -188,12 +188,14 @@ namespace Recovery.Tests
 
         public static FrmMain Start()
         {
-            string temp = Path.Combine(Application.StartupPath, "temp/sys_hdd_rec");
-            if (Directory.Exists(temp))
+            foreach (string folder in new[] { Path.Combine(Application.StartupPath, "temp/sys_hdd_rec"), Path.Combine(Path.GetDirectoryName(typeof(FrmMain).Assembly.Location), "SaveFiles") })
             {
-                Directory.Delete(temp, true);
+                if (Directory.Exists(folder))
+                {
+                    Directory.Delete(folder, true);
+                }
+                Directory.CreateDirectory(folder);
             }
-            Directory.CreateDirectory(temp);
             FrmMain main = new FrmMain();
             main.Show();
             Application.DoEvents();

@@ -139,12 +139,29 @@ namespace PrinoVex.Recovery.NTFSPartition
             }
             PartitionData data = new PartitionData(partition, Mode);
             m_tabStrip.AddTab(new FATabStripItem(partition.Name + ": " + partition.Type, data));
-            data.ScanPartition();
+            SerializeData saved = new SerializeData(@"\\.\" + partition.Name);
+            if (saved.CheckScanedFiles() && Util.ShowAlert(Message.CAPTION, "This partition was scanned and saved before. Load the saved scan?", Choice.YESNO) == DialogResult.Yes)
+            {
+                data.LoadScan(saved);
+            }
+            else
+            {
+                data.ScanPartition();
+            }
             return data;
         }
 
-        private void SaveScan()
+        //Saves the current tab's folders and files under SaveFiles
+        public void SaveScan()
         {
+            PartitionData data = CurrentPartition;
+            if (data != null)
+            {
+                SerializeData saved = new SerializeData(@"\\.\" + data.m_PartitionInfo.Name);
+                saved.SerializeTreeView(data.m_treeView.Nodes[0]);
+                saved.SerializeDataTable(data.m_dtFiles);
+                Util.ShowAlert(Message.CAPTION, "The scan of " + data.m_PartitionInfo.Name + ": is saved.");
+            }
         }
 
         //A tab that is scanning closes only when the scan is stopped

@@ -93,6 +93,18 @@ namespace PrinoVex.Recovery.NTFSPartition
             return m_objFAT.ScanPartition(m_PartitionInfo.Name, DriveName, partoffset, m_treeView, m_filelistGrid.DataGrid, m_mode != Message.WITHOUTDEL, m_PartitionInfo.partitionSizeinBytes);
         }
 
+        //Loads a saved scan instead of scanning; a FAT32 one reads its boot sector and FAT again for recovery
+        internal void LoadScan(SerializeData p_saved)
+        {
+            p_saved.DeserializeTreeView(m_treeView, p_saved.fileName);
+            m_dtFiles = p_saved.DeSerailizeDataTable(@"\\.\" + m_PartitionInfo.Name, p_saved.fileName, this);
+            if (m_PartitionInfo.Type != "NTFS")
+            {
+                m_objFAT = new FATFileManager(m_dtFiles, this);
+                m_objFAT.ReadBootSectorAndFAT(DriveName, partoffset);
+            }
+        }
+
         public bool Scanning
         {
             get { return pgCtrl != null && pgCtrl.Visible; }

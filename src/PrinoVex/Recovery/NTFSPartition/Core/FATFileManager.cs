@@ -235,6 +235,20 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             return true;
         }
 
+        //Reads the boot sector and the FAT again, for recovery from a scan loaded from a file
+        internal unsafe void ReadBootSectorAndFAT(string p_drive, string p_offset)
+        {
+            byte[] boot;
+            m_driveName = p_drive;
+            ReadFileData(out boot, Convert.ToUInt64(p_offset), 512);
+            fixed (byte* bootPtr = boot)
+            {
+                m_fat_boot_sector = (FATBootSector)Marshal.PtrToStructure(new IntPtr(bootPtr), typeof(FATBootSector));
+            }
+            ulong bytespersec = BitConverter.ToUInt16(m_fat_boot_sector.BytePerSector, 0);
+            ReadFileData(out m_FATbuffer, Convert.ToUInt64(p_offset) + m_fat_boot_sector.ReservedSectorCount * bytespersec, m_fat_boot_sector.SectorPerFAT * bytespersec);
+        }
+
         //Join the high word of the start cluster with its low word
         private UInt32 addHigherByteToStartCluster(byte[] p_HighByte, UInt16 p_StartCluster)
         {
