@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -178,6 +179,15 @@ namespace Recovery.Tests
                 timer.Dispose();
             }
             return texts;
+        }
+
+        //Recovers the rows into the folder and waits for the recovery to end
+        public static void Recover(PartitionData p_data, List<DataRow> p_rows, string p_folder, FrmSearch p_search = null)
+        {
+            p_data.recoverRows(p_rows, p_folder, p_search);
+            Label status = Controls<Label>(p_data).Single(l => l.Text.StartsWith("Recover"));
+            PumpUntil(() => status.Text.StartsWith("Recovery over"));
+            System.Threading.Thread.Sleep(100);
         }
 
         //The lines the last preview window shows

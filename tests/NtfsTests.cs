@@ -65,9 +65,7 @@ namespace Recovery.Tests
             Assert.Equal("A small NTFS file.\n", Ui.PreviewText());
             string folder = Path.Combine(m_disk.Folder, "out");
             Directory.CreateDirectory(folder);
-            data.recoverRows(rows, folder, null);
-            Label status = Ui.Controls<Label>(data).Single(l => l.Text.StartsWith("Recover"));
-            Ui.PumpUntil(() => status.Text.StartsWith("Recovery over"));
+            Ui.Recover(data, rows, folder);
             Assert.Equal(Original("small.txt"), File.ReadAllBytes(Path.Combine(folder, "small.txt")));
             Assert.Equal(Original("big.bin"), File.ReadAllBytes(Path.Combine(folder, "big.bin")));
             Assert.Equal(Original("gone.txt"), File.ReadAllBytes(Path.Combine(folder, "gone.txt")));
@@ -92,9 +90,7 @@ namespace Recovery.Tests
             Assert.Contains("big.bin", Application.OpenForms.OfType<FrmPreview>().Last().Text);
             string folder = Path.Combine(m_disk.Folder, "out");
             Directory.CreateDirectory(folder);
-            data.recoverRows(rows, folder, search);
-            Label status = Ui.Controls<Label>(data).Single(l => l.Text.StartsWith("Recover"));
-            Ui.PumpUntil(() => status.Text.StartsWith("Recovery over"));
+            Ui.Recover(data, rows, folder, search);
             Assert.Equal(Original("big.bin"), File.ReadAllBytes(Path.Combine(folder, "big.bin")));
             main.Close();
         }

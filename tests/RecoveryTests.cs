@@ -49,14 +49,6 @@ namespace Recovery.Tests
             return Application.OpenForms.OfType<T>().LastOrDefault();
         }
 
-        private static void Recover(PartitionData p_data, List<DataRow> p_rows, string p_folder, FrmSearch p_search = null)
-        {
-            p_data.recoverRows(p_rows, p_folder, p_search);
-            Label status = Ui.Controls<Label>(p_data).Single(l => l.Text.StartsWith("Recover"));
-            Ui.PumpUntil(() => status.Text.StartsWith("Recovery over"));
-            System.Threading.Thread.Sleep(100);
-        }
-
         [Fact]
         public void PreviewWritesTheFileUnderTempAndShowsIt()
         {
@@ -76,7 +68,7 @@ namespace Recovery.Tests
             List<DataRow> rows = Rows(data, "BIG.BIN", "FRAG.BIN", "_ONE.BIN");
             string folder = Path.Combine(m_disk.Folder, "out");
             Directory.CreateDirectory(folder);
-            Recover(data, rows, folder);
+            Ui.Recover(data, rows, folder);
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "big.bin")), File.ReadAllBytes(Path.Combine(folder, "BIG.BIN")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "frag.bin")), File.ReadAllBytes(Path.Combine(folder, "FRAG.BIN")));
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "gone.bin")), File.ReadAllBytes(Path.Combine(folder, "_ONE.BIN")));
@@ -99,9 +91,9 @@ namespace Recovery.Tests
             press.Tick += delegate { if (status.Text.StartsWith("Recovered 1")) { press.Stop(); stop.PerformClick(); } };
             press.Start();
             Assert.Equal("NOTES.TXT", rows[0]["File Name"]);
-            Recover(data, rows, folder);
+            Ui.Recover(data, rows, folder);
             Assert.True(new FileInfo(Path.Combine(folder, "BIG.BIN")).Length < 300000);
-            Recover(data, rows, folder);
+            Ui.Recover(data, rows, folder);
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "big.bin")), File.ReadAllBytes(Path.Combine(folder, "BIG.BIN")));
             main.Close();
         }
@@ -122,7 +114,7 @@ namespace Recovery.Tests
             Assert.Contains("FRAG.BIN", OpenForm<FrmPreview>().Text);
             string folder = Path.Combine(m_disk.Folder, "out");
             Directory.CreateDirectory(folder);
-            Recover(data, PartitionData.SelectedRows(search.m_results), folder, search);
+            Ui.Recover(data, PartitionData.SelectedRows(search.m_results), folder, search);
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "frag.bin")), File.ReadAllBytes(Path.Combine(folder, "FRAG.BIN")));
             main.Close();
         }

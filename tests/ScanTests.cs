@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using PrinoVex.Recovery.NTFSPartition;
@@ -69,6 +71,21 @@ namespace Recovery.Tests
             var orphans = machine.Nodes.Cast<TreeNode>().Where(n => n.Text.StartsWith("orphan")).Select(n => Ui.Browse(data, n.Text)).ToList();
             Assert.Contains(orphans, files => files.Contains("MULTI.BIN") && files.Contains("Alongfilename.txt"));
             Assert.Contains(orphans, files => files.SequenceEqual(new[] { "MULTI.BIN" }));
+            main.Close();
+        }
+
+        [Fact]
+        public void AnErrorGoesToTheLogFile()
+        {
+            Disk disk = new Disk();
+            disk.Add(0x0C, disk.Write("blank.img", new byte[1 << 20])).Build();
+            FrmMain main = Ui.Start();
+            main.m_partitionList.Items[0].Selected = true;
+            main.RecoverPartition();
+            using (StreamReader log = new StreamReader(new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Recovery.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Assert.EndsWith("ERROR FATFileManager -> ReadBootSector() -> Boot sector not found", log.ReadToEnd().TrimEnd());
+            }
             main.Close();
         }
 
