@@ -1,8 +1,10 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PrinoVex.Recovery.NTFSPartition;
+using PrinoVex.Recovery.NTFSPartition.Core;
 using Xunit;
 using Message = PrinoVex.Recovery.NTFSPartition.Message;
 
@@ -33,6 +35,10 @@ namespace Recovery.Tests
             Assert.Equal(new[] { "1048576", (1048576L + (40L << 20)).ToString() }, main.m_partitions.Select(p => p.partitionOffset));
             Assert.Equal((40L << 20).ToString(), main.m_partitions[0].partitionSizeinBytes);
             Assert.Equal("NTFS", main.m_partitionList.Items[1].SubItems[3].Text);
+            string fatFree = Regex.Match(Disk.Run("minfo", "-i fat.img", disk.Folder), @"free clusters=(\d+)").Groups[1].Value;
+            Assert.Equal((ulong.Parse(fatFree) * 512 / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB", main.m_partitions[0].FreeSize);
+            string ntfsFree = Regex.Match(Disk.Run("ntfsinfo", "-m ntfs.img", disk.Folder), @"Free Clusters: (\d+)").Groups[1].Value;
+            Assert.Equal(ulong.Parse(ntfsFree) * 4096, new NTFSFileManager(null, null).FreeBytes(@"\\.\PhysicalDrive0", main.m_partitions[1].partitionOffset));
             main.Close();
         }
 

@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using FarsiLibrary.Win;
 using PrinoVex.Gadgets;
+using PrinoVex.Recovery.NTFSPartition.Core;
 
 namespace PrinoVex.Recovery.NTFSPartition
 {
@@ -76,24 +77,54 @@ namespace PrinoVex.Recovery.NTFSPartition
             get { return m_tabStrip.SelectedItem == null ? null : (PartitionData)m_tabStrip.SelectedItem.Controls[0]; }
         }
 
+        //A sector of the disk, or null when there is no such disk
+        private static unsafe byte[] ReadSector(string p_drive, UInt64 p_offset)
+        {
+            IntPtr handle = DllImportClass.CreateFile(p_drive, DllImportClass.GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            if (handle.ToInt64() == -1)
+            {
+                return null;
+            }
+            byte[] sector = new byte[512];
+            int read = 0;
+            DllImportClass.moveptrfrombegin(handle, p_offset);
+            fixed (byte* buffer = sector)
+            {
+                DllImportClass.ReadFile(handle, buffer, 512, &read, 0);
+            }
+            DllImportClass.CloseHandle(handle);
+            Marshal.FreeCoTaskMem(handle);
+            return sector;
+        }
+
+        //The free space: the free cluster count of the FAT32 FSInfo sector, or the NTFS cluster bitmap
+        private static string FreeSpace(DriveInformation p_partition)
+        {
+            UInt64 offset = Convert.ToUInt64(p_partition.partitionOffset);
+            string drive = @"\\.\PhysicalDrive" + p_partition.DiskNumber;
+            byte[] boot = ReadSector(drive, offset);
+            try
+            {
+                UInt64 free = p_partition.Type == "NTFS" ? new NTFSFileManager(null, null).FreeBytes(drive, p_partition.partitionOffset)
+                    : BitConverter.ToUInt32(ReadSector(drive, offset + (UInt64)BitConverter.ToUInt16(boot, 48) * BitConverter.ToUInt16(boot, 11)), 488) * (UInt64)BitConverter.ToUInt16(boot, 11) * boot[13];
+                return (free / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB";
+            }
+            catch (Exception)
+            {
+                return "";
+            }
+        }
+
         //Reads sector 0 of each disk and lists its FAT32 and NTFS partitions
-        public unsafe void ListPartitions()
+        public void ListPartitions()
         {
             for (int disk = 0; ; disk++)
             {
-                IntPtr handle = DllImportClass.CreateFile(@"\\.\PhysicalDrive" + disk, DllImportClass.GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
-                if (handle.ToInt64() == -1)
+                byte[] sector = ReadSector(@"\\.\PhysicalDrive" + disk, 0);
+                if (sector == null)
                 {
                     break;
                 }
-                byte[] sector = new byte[512];
-                int read = 0;
-                fixed (byte* buffer = sector)
-                {
-                    DllImportClass.ReadFile(handle, buffer, 512, &read, 0);
-                }
-                DllImportClass.CloseHandle(handle);
-                Marshal.FreeCoTaskMem(handle);
                 if (sector[510] != 0x55 || sector[511] != 0xAA)
                 {
                     continue;
@@ -113,7 +144,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                     partition.partitionOffset = ((UInt64)BitConverter.ToUInt32(sector, entry + 8) * 512).ToString();
                     partition.partitionSizeinBytes = ((UInt64)BitConverter.ToUInt32(sector, entry + 12) * 512).ToString();
                     partition.TotalSize = (Convert.ToUInt64(partition.partitionSizeinBytes) / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB";
-                    partition.FreeSize = "";
+                    partition.FreeSize = FreeSpace(partition);
                     m_partitions.Add(partition);
                     m_partitionList.Items.Add(new ListViewItem(new string[] { partition.Model, partition.DiskNumber, partition.Name, partition.Type, partition.TotalSize, partition.FreeSize }));
                 }

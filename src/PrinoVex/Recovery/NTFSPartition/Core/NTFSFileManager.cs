@@ -269,6 +269,28 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
             return extents;
         }
 
+        //The free bytes of the partition: the clear bits of its cluster bitmap, the data of MFT record 6
+        internal ulong FreeBytes(string p_drive, string p_offset)
+        {
+            m_driveName = p_drive;
+            m_partOffset = Convert.ToUInt64(p_offset);
+            byte[] boot = ReadFileData(m_partOffset, 512);
+            ulong clusterSize = (ulong)BitConverter.ToUInt16(boot, 11) * boot[13];
+            ulong clusters = BitConverter.ToUInt64(boot, 40) / boot[13], free = 0, cluster = 0;
+            byte[] bitmapRecord = ReadFileData(m_partOffset + BitConverter.ToUInt64(boot, 48) * clusterSize + 6 * RECORD_SIZE, RECORD_SIZE);
+            foreach (KeyValuePair<ulong, ulong> extent in dataRuns(bitmapRecord, clusterSize))
+            {
+                foreach (byte bits in ReadFileData(extent.Key, (int)extent.Value))
+                {
+                    for (int bit = 0; bit < 8 && cluster < clusters; bit++, cluster++)
+                    {
+                        free += (ulong)(~bits >> bit & 1);
+                    }
+                }
+            }
+            return free * clusterSize;
+        }
+
         private unsafe byte[] ReadFileData(ulong p_offset, int p_count)
         {
             IntPtr hFile = CreateFile(m_driveName, GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
