@@ -52,6 +52,26 @@ namespace PrinoVex.Recovery.NTFSPartition
             return SetFilePointerEx(p_handle, (long)p_offset, IntPtr.Zero, FILE_BEGIN);
         }
 
+        //p_count bytes of the file or device from p_offset on; null when it cannot be opened
+        public static unsafe byte[] ReadBytes(string p_path, UInt64 p_offset, int p_count)
+        {
+            IntPtr handle = CreateFile(p_path, GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            if (handle.ToInt64() == -1)
+            {
+                return null;
+            }
+            byte[] buffer = new byte[p_count];
+            int read = 0;
+            moveptrfrombegin(handle, p_offset);
+            fixed (byte* bufferPtr = buffer)
+            {
+                ReadFile(handle, bufferPtr, p_count, &read, 0);
+            }
+            CloseHandle(handle);
+            Marshal.FreeCoTaskMem(handle);
+            return buffer;
+        }
+
         //"48454C" -> {0x48, 0x45, 0x4C}
         public static byte[] StringToByteArray(string p_hex)
         {

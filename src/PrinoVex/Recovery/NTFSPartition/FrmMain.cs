@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using FarsiLibrary.Win;
 using PrinoVex.Gadgets;
@@ -77,24 +76,9 @@ namespace PrinoVex.Recovery.NTFSPartition
             get { return m_tabStrip.SelectedItem == null ? null : (PartitionData)m_tabStrip.SelectedItem.Controls[0]; }
         }
 
-        //A sector of the disk, or null when there is no such disk
-        private static unsafe byte[] ReadSector(string p_drive, UInt64 p_offset)
+        private static string Gigabytes(UInt64 p_bytes)
         {
-            IntPtr handle = DllImportClass.CreateFile(p_drive, DllImportClass.GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
-            if (handle.ToInt64() == -1)
-            {
-                return null;
-            }
-            byte[] sector = new byte[512];
-            int read = 0;
-            DllImportClass.moveptrfrombegin(handle, p_offset);
-            fixed (byte* buffer = sector)
-            {
-                DllImportClass.ReadFile(handle, buffer, 512, &read, 0);
-            }
-            DllImportClass.CloseHandle(handle);
-            Marshal.FreeCoTaskMem(handle);
-            return sector;
+            return (p_bytes / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB";
         }
 
         //The free space: the free cluster count of the FAT32 FSInfo sector, or the NTFS cluster bitmap
@@ -102,12 +86,20 @@ namespace PrinoVex.Recovery.NTFSPartition
         {
             UInt64 offset = Convert.ToUInt64(p_partition.partitionOffset);
             string drive = @"\\.\PhysicalDrive" + p_partition.DiskNumber;
-            byte[] boot = ReadSector(drive, offset);
             try
             {
-                UInt64 free = p_partition.Type == "NTFS" ? new NTFSFileManager(null, null).FreeBytes(drive, p_partition.partitionOffset)
-                    : BitConverter.ToUInt32(ReadSector(drive, offset + (UInt64)BitConverter.ToUInt16(boot, 48) * BitConverter.ToUInt16(boot, 11)), 488) * (UInt64)BitConverter.ToUInt16(boot, 11) * boot[13];
-                return (free / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB";
+                UInt64 free;
+                if (p_partition.Type == "NTFS")
+                {
+                    free = new NTFSFileManager(null, null).FreeBytes(drive, p_partition.partitionOffset);
+                }
+                else
+                {
+                    byte[] boot = DllImportClass.ReadBytes(drive, offset, 512);
+                    UInt64 bytesPerSector = BitConverter.ToUInt16(boot, 11);
+                    free = BitConverter.ToUInt32(DllImportClass.ReadBytes(drive, offset + BitConverter.ToUInt16(boot, 48) * bytesPerSector, 512), 488) * bytesPerSector * boot[13];
+                }
+                return Gigabytes(free);
             }
             catch (Exception)
             {
@@ -120,7 +112,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         {
             for (int disk = 0; ; disk++)
             {
-                byte[] sector = ReadSector(@"\\.\PhysicalDrive" + disk, 0);
+                byte[] sector = DllImportClass.ReadBytes(@"\\.\PhysicalDrive" + disk, 0, 512);
                 if (sector == null)
                 {
                     break;
@@ -143,7 +135,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                     partition.Type = type == 0x07 ? "NTFS" : "FAT32";
                     partition.partitionOffset = ((UInt64)BitConverter.ToUInt32(sector, entry + 8) * 512).ToString();
                     partition.partitionSizeinBytes = ((UInt64)BitConverter.ToUInt32(sector, entry + 12) * 512).ToString();
-                    partition.TotalSize = (Convert.ToUInt64(partition.partitionSizeinBytes) / (1024.0 * 1024 * 1024)).ToString("0.00") + " GB";
+                    partition.TotalSize = Gigabytes(Convert.ToUInt64(partition.partitionSizeinBytes));
                     partition.FreeSize = FreeSpace(partition);
                     m_partitions.Add(partition);
                     m_partitionList.Items.Add(new ListViewItem(new string[] { partition.Model, partition.DiskNumber, partition.Name, partition.Type, partition.TotalSize, partition.FreeSize }));

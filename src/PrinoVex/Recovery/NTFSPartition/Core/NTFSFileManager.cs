@@ -22,6 +22,8 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
         private bool m_threadFlag;
         private string m_driveName;
         private UInt64 m_partOffset;
+        private ulong m_clusterSize;
+        private ulong m_mftOffset;
         private DataTable m_objdtFiles;
         private PartitionData m_objPartitionData;
         public ulong m_TotalBytesRead;
@@ -51,8 +53,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
 
         public bool ScanPartition(string p_partitionname, string p_drive, string p_offset, TreeView p_DirStruct, DataGridView p_dgfilelist, bool p_showDeletedItems, string p_sizeofPartition)
         {
-            m_driveName = p_drive;
-            m_partOffset = Convert.ToUInt64(p_offset);
             NodeData objTreeNode = new NodeData();
             objTreeNode.setNodeData("machinceName", null, false);
             TreeNode machine = new TreeNode(Environment.MachineName);
@@ -65,34 +65,46 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
             {
                 machine = p_DirStruct.Nodes[0];
             }
-            byte[] boot = ReadFileData(m_partOffset, 512);
-            if (boot == null || Encoding.ASCII.GetString(boot, 3, 4) != "NTFS")
+            if (readBootSector(p_drive, p_offset) == null)
             {
                 m_objLogFile.Error("NTFSFileManager -> ScanPartition() -> Boot sector not found");
                 return false;
             }
-            GCHandle pinned = GCHandle.Alloc(boot, GCHandleType.Pinned);
-            BOOTSECTOR bootSector = (BOOTSECTOR)Marshal.PtrToStructure(pinned.AddrOfPinnedObject(), typeof(BOOTSECTOR));
-            pinned.Free();
-            ulong clusterSize = (ulong)BitConverter.ToUInt16(bootSector.wd_SectorSize, 0) * bootSector.by_ClusterSize;
-            ulong mftOffset = m_partOffset + (ulong)bootSector.lng_MFTOffset * clusterSize;
             m_objPartitionData.SizeofPartition = p_sizeofPartition;
-            Thread threadInstance = new Thread(delegate () { ReadMFT(p_partitionname, mftOffset, clusterSize, machine); });
+            Thread threadInstance = new Thread(delegate () { ReadMFT(p_partitionname, machine); });
             threadInstance.Start();
             return true;
         }
 
+        //The boot sector, which gives the cluster size and the MFT's offset on the drive; null when it is no NTFS boot sector
+        private BOOTSECTOR? readBootSector(string p_drive, string p_offset)
+        {
+            m_driveName = p_drive;
+            m_partOffset = Convert.ToUInt64(p_offset);
+            byte[] boot = ReadFileData(m_partOffset, 512);
+            if (boot == null || Encoding.ASCII.GetString(boot, 3, 4) != "NTFS")
+            {
+                return null;
+            }
+            GCHandle pinned = GCHandle.Alloc(boot, GCHandleType.Pinned);
+            BOOTSECTOR bootSector = (BOOTSECTOR)Marshal.PtrToStructure(pinned.AddrOfPinnedObject(), typeof(BOOTSECTOR));
+            pinned.Free();
+            m_clusterSize = (ulong)BitConverter.ToUInt16(bootSector.wd_SectorSize, 0) * bootSector.by_ClusterSize;
+            m_mftOffset = m_partOffset + (ulong)bootSector.lng_MFTOffset * m_clusterSize;
+            return bootSector;
+        }
+
         //Reads every record of the MFT, whose extents are the data runs of its own record 0
-        private void ReadMFT(string p_partitionName, ulong p_mftOffset, ulong p_clusterSize, TreeNode p_machine)
+        private void ReadMFT(string p_partitionName, TreeNode p_machine)
         {
             m_objPartitionData.StartPgBar(0);
             Dictionary<ulong, Record> folders = new Dictionary<ulong, Record>();
             List<Record> files = new List<Record>();
             try
             {
-                byte[] first = ReadFileData(p_mftOffset, RECORD_SIZE);
+                byte[] first = ReadFileData(m_mftOffset, RECORD_SIZE);
                 ulong number = 0;
-                foreach (KeyValuePair<ulong, ulong> extent in dataRuns(first, p_clusterSize))
+                foreach (KeyValuePair<ulong, ulong> extent in dataRuns(first))
                 {
                     for (ulong done = 0; done < extent.Value && !m_threadFlag; done += 64 * RECORD_SIZE)
                     {
@@ -233,7 +245,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
         }
 
         //The extents (drive offset, length in bytes) of the unnamed $DATA of an MFT record
-        private List<KeyValuePair<ulong, ulong>> dataRuns(byte[] p_record, ulong p_clusterSize)
+        private List<KeyValuePair<ulong, ulong>> dataRuns(byte[] p_record)
         {
             List<KeyValuePair<ulong, ulong>> extents = new List<KeyValuePair<ulong, ulong>>();
             int at = BitConverter.ToUInt16(p_record, 20);
@@ -261,8 +273,8 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
                     delta -= 1L << (8 * offsetSize);
                 }
                 lcn += delta;
-                ulong bytes = Math.Min(length * p_clusterSize, allocated);
-                extents.Add(new KeyValuePair<ulong, ulong>(m_partOffset + (ulong)lcn * p_clusterSize, bytes));
+                ulong bytes = Math.Min(length * m_clusterSize, allocated);
+                extents.Add(new KeyValuePair<ulong, ulong>(m_partOffset + (ulong)lcn * m_clusterSize, bytes));
                 allocated -= bytes;
                 run += 1 + lengthSize + offsetSize;
             }
@@ -272,13 +284,10 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
         //The free bytes of the partition: the clear bits of its cluster bitmap, the data of MFT record 6
         internal ulong FreeBytes(string p_drive, string p_offset)
         {
-            m_driveName = p_drive;
-            m_partOffset = Convert.ToUInt64(p_offset);
-            byte[] boot = ReadFileData(m_partOffset, 512);
-            ulong clusterSize = (ulong)BitConverter.ToUInt16(boot, 11) * boot[13];
-            ulong clusters = BitConverter.ToUInt64(boot, 40) / boot[13], free = 0, cluster = 0;
-            byte[] bitmapRecord = ReadFileData(m_partOffset + BitConverter.ToUInt64(boot, 48) * clusterSize + 6 * RECORD_SIZE, RECORD_SIZE);
-            foreach (KeyValuePair<ulong, ulong> extent in dataRuns(bitmapRecord, clusterSize))
+            BOOTSECTOR boot = readBootSector(p_drive, p_offset).Value;
+            ulong clusters = (ulong)boot.lng_TotalSectors / boot.by_ClusterSize, free = 0, cluster = 0;
+            byte[] bitmapRecord = ReadFileData(m_mftOffset + 6 * RECORD_SIZE, RECORD_SIZE);
+            foreach (KeyValuePair<ulong, ulong> extent in dataRuns(bitmapRecord))
             {
                 foreach (byte bits in ReadFileData(extent.Key, (int)extent.Value))
                 {
@@ -288,26 +297,16 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
                     }
                 }
             }
-            return free * clusterSize;
+            return free * m_clusterSize;
         }
 
-        private unsafe byte[] ReadFileData(ulong p_offset, int p_count)
+        private byte[] ReadFileData(ulong p_offset, int p_count)
         {
-            IntPtr hFile = CreateFile(m_driveName, GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
-            if (hFile.ToInt64() == -1)
+            byte[] buffer = ReadBytes(m_driveName, p_offset, p_count);
+            if (buffer == null)
             {
                 m_objLogFile.Error("NTFSFileManager -> ReadFileData() -> " + new Win32Exception(Marshal.GetLastWin32Error()).Message);
-                return null;
             }
-            byte[] buffer = new byte[p_count];
-            int bytesread = 0;
-            moveptrfrombegin(hFile, p_offset);
-            fixed (byte* tempBufferPtr = buffer)
-            {
-                ReadFile(hFile, tempBufferPtr, p_count, &bytesread, 0);
-            }
-            CloseHandle(hFile);
-            Marshal.FreeCoTaskMem(hFile);
             return buffer;
         }
 
