@@ -44,11 +44,6 @@ namespace Recovery.Tests
             return PartitionData.SelectedRows(grid);
         }
 
-        private static T OpenForm<T>() where T : Form
-        {
-            return Application.OpenForms.OfType<T>().LastOrDefault();
-        }
-
         [Fact]
         public void PreviewWritesTheFileUnderTempAndShowsIt()
         {
@@ -86,13 +81,12 @@ namespace Recovery.Tests
             Directory.CreateDirectory(folder);
             Button stop = Ui.Controls<Button>(data).Single(b => b.Text == "Stop");
             Label status = stop.Parent.Controls.OfType<Label>().Single();
-            Timer press = new Timer();
-            press.Interval = 1;
-            press.Tick += delegate { if (status.Text.StartsWith("Recovered 1")) { press.Stop(); stop.PerformClick(); } };
-            press.Start();
+            EventHandler press = null;
+            press = delegate { if (status.Text.StartsWith("Recovered 1")) { status.TextChanged -= press; stop.PerformClick(); } };
+            status.TextChanged += press;
             Assert.Equal("NOTES.TXT", rows[0]["File Name"]);
             Ui.Recover(data, rows, folder);
-            Assert.True(new FileInfo(Path.Combine(folder, "BIG.BIN")).Length < 300000);
+            Assert.False(File.Exists(Path.Combine(folder, "BIG.BIN")));
             Ui.Recover(data, rows, folder);
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "big.bin")), File.ReadAllBytes(Path.Combine(folder, "BIG.BIN")));
             main.Close();
@@ -111,7 +105,7 @@ namespace Recovery.Tests
             Assert.Equal(new[] { "FRAG.BIN" }, search.m_results.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["File Name"].Value));
             search.m_results.Rows[0].Selected = true;
             data.previewRow(PartitionData.SelectedRows(search.m_results), search);
-            Assert.Contains("FRAG.BIN", OpenForm<FrmPreview>().Text);
+            Assert.Contains("FRAG.BIN", Application.OpenForms.OfType<FrmPreview>().Last().Text);
             string folder = Path.Combine(m_disk.Folder, "out");
             Directory.CreateDirectory(folder);
             Ui.Recover(data, PartitionData.SelectedRows(search.m_results), folder, search);
