@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -56,11 +57,37 @@ namespace Recovery.Tests
         [Fact]
         public void ScanWithDeletedShowsTheDeletedFile()
         {
-            Fat32Disk().Build();
+            Disk disk = Fat32Disk();
+            disk.Mtools("fat.img", "mmd ::/OLD ::/OLD/SUB", "mdeltree ::/OLD/SUB");
+            disk.Build();
             FrmMain main = Ui.Start();
             PartitionData data = Ui.Scan(main, 0, Message.WITHDEL);
             Assert.Equal(new[] { "MULTI.BIN", "Alongfilename.txt", "_ONE.TXT" }, Ui.Browse(data, "DOCS"));
             Assert.True((bool)data.m_dtFiles.Select("[File Name] = '_ONE.TXT'")[0]["Deleted"]);
+            Assert.Equal(2, Ui.Node(data.m_treeView.Nodes, "OLD").ImageIndex);
+            Assert.Equal(7, Ui.Node(data.m_treeView.Nodes, "_UB").ImageIndex);
+            main.Close();
+        }
+
+        //Ten folders in the root, ten in each of those, and so on four levels down: 11110 folders
+        [Fact]
+        public void ScansOfAVolumeWithElevenThousandFoldersEnd()
+        {
+            Disk disk = new Disk();
+            List<string> level = new List<string> { "::" }, folders = new List<string>();
+            for (int depth = 0; depth < 4; depth++)
+            {
+                level = level.SelectMany(parent => Enumerable.Range(1, 10).Select(i => parent + "/D" + i)).ToList();
+                folders.AddRange(level);
+            }
+            disk.Add(0x0C, disk.Fat32("fat.img", "MANY", "mmd " + string.Join(" ", folders))).Build();
+            FrmMain main = Ui.Start();
+            foreach (string mode in new[] { Message.WITHOUTDEL, Message.FORMAT })
+            {
+                PartitionData data = Ui.Scan(main, 0, mode);
+                Assert.Equal(2 + 11110, data.m_treeView.GetNodeCount(true));
+                main.m_tabStrip.RemoveTab(main.m_tabStrip.SelectedItem);
+            }
             main.Close();
         }
 

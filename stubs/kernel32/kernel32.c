@@ -2,7 +2,7 @@
  * Stand-in for Windows' kernel32 on Linux: the few calls that DllImportClass declares, done with
  * POSIX file calls. "\\.\PhysicalDriveN" opens the file PhysicalDriveN (a disk image, or a link to
  * a device) in the folder named by KERNEL32_DEVICE_DIR; any other path has its '\' turned to '/'.
- * A handle is a heap block holding the descriptor (callers free it with Marshal.FreeCoTaskMem);
+ * A handle is the descriptor itself, so CloseHandle releases all that CreateFile took;
  * a failed call returns (void*)-1 or 0 and leaves errno for Marshal.GetLastWin32Error.
  */
 #define _GNU_SOURCE
@@ -34,7 +34,7 @@ static char *unix_path(const char *name)
 
 static int fd_of(void *handle)
 {
-    return handle == INVALID || handle == NULL ? -1 : *(int *)handle;
+    return handle == INVALID || handle == NULL ? -1 : (int)(intptr_t)handle;
 }
 
 void *CreateFileA(const char *name, uint32_t access, uint32_t share, void *security,
@@ -44,16 +44,12 @@ void *CreateFileA(const char *name, uint32_t access, uint32_t share, void *secur
     int mode = (access & 0x80000000u) && (access & 0x40000000u) ? O_RDWR
              : (access & 0x40000000u) ? O_WRONLY : O_RDONLY;
     char *path = unix_path(name);
-    int fd, *handle;
+    int fd;
     if (!path)
         return INVALID;
     fd = open(path, mode | (disposition <= 5 ? create[disposition] : 0), 0644);
     free(path);
-    if (fd < 0)
-        return INVALID;
-    handle = malloc(sizeof(int));
-    *handle = fd;
-    return handle;
+    return fd < 0 ? INVALID : (void *)(intptr_t)fd;
 }
 
 int ReadFile(void *handle, uint8_t *buffer, int count, int *read_count, int overlapped)

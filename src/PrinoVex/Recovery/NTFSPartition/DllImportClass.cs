@@ -68,7 +68,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                 ReadFile(handle, bufferPtr, p_count, &read, 0);
             }
             CloseHandle(handle);
-            Marshal.FreeCoTaskMem(handle);
             return buffer;
         }
 

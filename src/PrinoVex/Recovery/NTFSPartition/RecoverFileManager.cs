@@ -243,7 +243,6 @@ namespace PrinoVex.Recovery.NTFSPartition
             }
 
             CloseHandle(fileHandle);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fileHandle);
 
            if(preview!=null) preview();
 
@@ -287,7 +286,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                     ReadFile(mdriveHandle, tp_buffer, (int)p_readbytes, &dwBytesRead, 0);
                 }
                 CloseHandle(mdriveHandle);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(mdriveHandle);
 
             }
             catch (Exception e)
@@ -398,7 +396,6 @@ namespace PrinoVex.Recovery.NTFSPartition
 
 
             CloseHandle(fileHandle);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fileHandle);
 
           if(preview!=null)  preview();
             return true;
@@ -611,7 +608,6 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                     Application.DoEvents();
                     CloseHandle(fileHandle);
-                    System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fileHandle);
                     return true;
                 }
                 Application.DoEvents();
@@ -693,7 +689,6 @@ namespace PrinoVex.Recovery.NTFSPartition
 							lock(this)
 							{	readmft(readObj);	}
                             CloseHandle(mdriveHandle);
-                            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(mdriveHandle);
 						}
 					}
 				}
@@ -897,7 +892,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                     WriteFile(FileResident, np, Math.Min(Convert.ToInt32(m_mftAttribs.attr.resident.dwLength), data.Length), &dwBytesWrite, 0);
                                                     SetFileTime(FileResident, ref FileNameRes.n64Create, ref FileNameRes.n64Access, ref FileNameRes.n64Modify);
                                                     CloseHandle(FileResident);
-                                                    System.Runtime.InteropServices.Marshal.FreeCoTaskMem(FileResident);
                                                 }
                                                 catch (Exception e)
                                                 {
@@ -1026,10 +1020,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                                             }
 
                                             CloseHandle(FileResident);
-                                            if(FileResident.ToInt32() != -1)
-                                            {
-                                                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(FileResident);
-                                            }
                                         }
                                         catch (Exception e)
                                         {
@@ -1282,7 +1272,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                                  { readmft(readObj); }
                                  CloseHandle(mdriveHandle);
 
-                                 System.Runtime.InteropServices.Marshal.FreeCoTaskMem(mdriveHandle);
                              
                          }
                      }
@@ -1394,7 +1383,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                 else
                 {
                     CloseHandle(fileHandle);
-                    System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fileHandle);
                     return false;
                 }
                 loopcount++;
@@ -1413,7 +1401,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                 save();
 
             CloseHandle(fileHandle);
-            System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fileHandle);
 
             m_FATClusterList.Clear();
             return true;
@@ -1513,7 +1500,6 @@ namespace PrinoVex.Recovery.NTFSPartition
 
 
                 CloseHandle(fileHandle);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(fileHandle);
             }
 
 
@@ -1538,7 +1524,6 @@ namespace PrinoVex.Recovery.NTFSPartition
                 SetFileTime(FileResident, ref cTime, ref mTime, ref mTime);
 
                 CloseHandle(FileResident);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(FileResident);
 
             }
             catch (Exception e)

@@ -51,6 +51,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         {
             m_SequenceNo = 1;
             log4net.Config.XmlConfigurator.Configure();
+            AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(WorkerThreadHandler);
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(WorkerThreadHandler);
             m_objMediater = new MediaterClass();
             m_objSubDirectories = new Queue();
@@ -132,9 +133,9 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             FATLongEntry FLE = new FATLongEntry();
             FLE = (FATLongEntry)Marshal.PtrToStructure(p_ptrtoBuff, typeof(FATLongEntry));
             return System.Text.Encoding.Unicode.GetString(StringToByteArray(
-                          System.BitConverter.ToString(FLE.FileNameFirstPart).Replace("-", "").Replace("FF", "")
-                         +  System.BitConverter.ToString(FLE.FileNameSecondPart).Replace("-", "").Replace("FF", "")
-                         + System.BitConverter.ToString(FLE.FileNameThirdPart).Replace("-", "").Replace("FF", ""))).Replace("\0","");
+                          System.BitConverter.ToString(FLE.FileNameFirstPart).Replace("-", "")
+                         +  System.BitConverter.ToString(FLE.FileNameSecondPart).Replace("-", "")
+                         + System.BitConverter.ToString(FLE.FileNameThirdPart).Replace("-", ""))).Replace("\0","").Replace("\uFFFF", "");
         }
         //Scanning Logical Partition
         public unsafe bool ScanPartition(string p_partitionname, string p_drive, string p_offset, TreeView p_DirStruct, DataGridView p_dgfilelist, bool p_showDeletedItems, string p_sizeofPartition)
@@ -144,6 +145,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             Thread threadInstance;
             NodeData objTreeNode;
             TreeNode p_parentNode;
+            bool started = false;
 
             if (hDevice.ToInt32() == -1)
             {
@@ -218,6 +220,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             }
                             ThreadData thrdParm = new ThreadData(p_partitionname, p_drive, RootDirOffset + Convert.ToUInt64(p_offset), p_parentNode, p_dgfilelist, m_objdtFiles, false,m_objPartitionData,p_showDeletedItems, p_offset, partitionSize);
                             threadInstance.Start(thrdParm);
+                            started = true;
                         }
                     }
                     else
@@ -231,8 +234,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                 m_objLogFile.Error("FATFileManager -> ReadBootSector() ->" + e.Message);
             }
             DllImportClass.CloseHandle(hDevice);
-            Marshal.FreeCoTaskMem(hDevice);
-            return true;
+            return started;
         }
 
         //Reads the boot sector and the FAT again, for recovery from a scan loaded from a file
@@ -262,7 +264,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                 joinedBytes[k] = temphsc[k];
             }
             joinedBytes[temphsc.Length] = p_HighByte[0];
-            if (p_HighByte[0] != 0 && p_HighByte[1] != 0)
+            if (p_HighByte[1] != 0)
             {
                 joinedBytes[temphsc.Length + 1] = p_HighByte[1];
             }
@@ -298,7 +300,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             thrdrootnode.Tag = objT;
             m_objThreadParam.objPdata.SizeofPartition = m_objThreadParam.sizeofPartition.ToString();
             int bytespersec = BitConverter.ToInt16(m_fat_boot_sector.BytePerSector, 0);
-            UInt64 FirstFATOffset = Convert.ToUInt64(m_objPartitionData.m_PartitionInfo.partitionOffset) + Convert.ToUInt64(m_fat_boot_sector.SectorPerFAT * bytespersec) + ((ulong)m_objPartitionData.m_objFAT.m_fat_boot_sector.ReservedSectorCount * (ushort)bytespersec);
+            UInt64 FirstFATOffset = Convert.ToUInt64(m_objPartitionData.m_PartitionInfo.partitionOffset) + ((ulong)m_objPartitionData.m_objFAT.m_fat_boot_sector.ReservedSectorCount * (ushort)bytespersec);
             ReadFileData(out m_FATbuffer, FirstFATOffset, Convert.ToUInt64(m_fat_boot_sector.SectorPerFAT * bytespersec));
             readFATTable(Convert.ToUInt32(2), out ClusterChain);
             if (ClusterChain == null || ClusterChain.Count == 0)
@@ -549,7 +551,9 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                 }
                 buffCount++;
             }
-            traverseSubDirectories();
+            while (traverseSubDirectories())
+            {
+            }
             stopProgresBar();
             m_objSubDirectories.Clear();
             m_SequenceNo = 1;
@@ -663,7 +667,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                     TreeNode tnode = null;
                                     directory = removeInvalidChar(directory);
                                     tnode = new TreeNode(directory);
-                                    if (!isDeleted)
+                                    if (!isDeleted && STEntry.FileName[0] != 0xE5)
                                     {
                                         tnode.ImageIndex = 2;
                                         tnode.SelectedImageIndex = 3;
@@ -829,7 +833,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                 }
                 clusChainCounter++;
             }
-            traverseSubDirectories();
             return true;
         }
         //For Deleted Items
@@ -1063,7 +1066,9 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                     }
                     totalOffset = totalOffset + 32;
                 }
-                traverse();
+                while (traverse())
+                {
+                }
             }
             else
             {
@@ -1302,7 +1307,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             {
                 m_objLogFile.Error("FATFileManager -> traverse() -> Read error");
             }
-            traverse();
             return true;
         }
         //Read Every sector to look for deleted items
@@ -1410,6 +1414,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             }
 
             int bytesread = 0;
+            bool read;
             try
             {
                 moveptrfrombegin(hFile, p_offset);
@@ -1420,14 +1425,10 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             }
             fixed (byte* tempBufferPtr = p_buffer)
             {
-                DllImportClass.ReadFile(hFile, tempBufferPtr, (int)p_readbytes, &bytesread, 0);
+                read = DllImportClass.ReadFile(hFile, tempBufferPtr, (int)p_readbytes, &bytesread, 0) && (ulong)bytesread == p_readbytes;
             }
             DllImportClass.CloseHandle(hFile);
-            if (hFile.ToInt32() != -1)
-            {
-                Marshal.FreeCoTaskMem(hFile);
-            }
-            return true;
+            return read;
         }
         //Read fat table from a specific number
         private bool readFATTable(UInt32 p_StartClusterNo, out ArrayList p_ClusterChain)
@@ -1451,7 +1452,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                     tempBuffer[1] = m_FATbuffer[StartClusterNo + 1];
                     tempBuffer[2] = m_FATbuffer[StartClusterNo + 2];
                     tempBuffer[3] = m_FATbuffer[StartClusterNo + 3];
-                    if ((tempBuffer[0] == 255 && tempBuffer[1] == 255 && tempBuffer[2] == 255 && tempBuffer[3] == 15)||(tempBuffer[0]==255 && tempBuffer[1]==255 && tempBuffer[2]==255 && tempBuffer[3]==255))
+                    if ((BitConverter.ToUInt32(tempBuffer, 0) & 0x0FFFFFFF) >= 0x0FFFFFF7)
                     {
                         break;
                     }
@@ -1521,7 +1522,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             }
         }
         //Default global exception handler
-        public void WorkerThreadHandler(object sender, UnhandledExceptionEventArgs args)
+        public static void WorkerThreadHandler(object sender, UnhandledExceptionEventArgs args)
         {
             if (!(args.ExceptionObject is ThreadAbortException))
             {
