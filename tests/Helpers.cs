@@ -22,6 +22,7 @@ namespace Recovery.Tests
     {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "recovery-tests-" + Guid.NewGuid().ToString("N"));
         public int FatSizeKb = 40960;
+        public int NtfsSectorSize = 512;
         private readonly List<KeyValuePair<byte, string>> m_parts = new List<KeyValuePair<byte, string>>();
 
         public Disk()
@@ -83,7 +84,7 @@ namespace Recovery.Tests
             {
                 image.SetLength(48L << 20);
             }
-            Run("mkntfs", "-q -F -Q -s 512 -c 4096 -p 2048 -H 255 -S 63 " + p_image, Folder);
+            Run("mkntfs", "-q -F -Q -s " + NtfsSectorSize + " -c 4096 -p 2048 -H 255 -S 63 " + p_image, Folder);
             foreach (string file in p_files)
             {
                 Run("ntfscp", "-q " + p_image + " " + file + " " + file, Folder);

@@ -15,13 +15,16 @@ namespace Recovery.Tests
     {
         private readonly Disk m_disk = new Disk();
 
-        //An NTFS volume with a small (resident) file, one of 40 KB (non-resident) and a deleted one
+        //An NTFS volume with a small (resident) file, one of 40 KB (non-resident) in two runs and a deleted one
         private PartitionData ScanNtfs(string p_mode, out FrmMain p_main)
         {
             m_disk.Write("small.txt", Encoding.ASCII.GetBytes("A small NTFS file.\n"));
+            m_disk.Write("big.bin", Disk.Bytes(8000, 10));
+            m_disk.Write("gone.txt", Disk.Bytes(8000, 11));
+            m_disk.Ntfs("ntfs.img", "big.bin", "gone.txt", "small.txt");
+            // big.bin grows past gone.txt's clusters
             m_disk.Write("big.bin", Disk.Bytes(40000, 10));
-            m_disk.Write("gone.txt", Encoding.ASCII.GetBytes("deleted\n"));
-            m_disk.Ntfs("ntfs.img", "small.txt", "big.bin", "gone.txt");
+            Disk.Run("ntfscp", "-q ntfs.img big.bin big.bin", m_disk.Folder);
             byte[] image = File.ReadAllBytes(Path.Combine(m_disk.Folder, "ntfs.img"));
             for (int at = 0; ; at += 1024)
             {
@@ -58,6 +61,7 @@ namespace Recovery.Tests
         public void PreviewAndRecoverResidentAndNonResidentFiles()
         {
             FrmMain main;
+            m_disk.NtfsSectorSize = 1024;
             PartitionData data = ScanNtfs(Message.WITHDEL, out main);
             Ui.Browse(data, "NTFS(C:)");
             List<DataRow> rows = data.m_dtFiles.Select("[File Name] IN ('small.txt', 'big.bin', 'gone.txt')").ToList();

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PrinoVex.Recovery.NTFSPartition;
 using Xunit;
@@ -16,7 +17,7 @@ namespace Recovery.Tests
         private FrmMain main;
 
         //A FAT32 volume with a text file, a file over many clusters, a fragmented one and a deleted one
-        private PartitionData ScanFat32(string p_mode)
+        private PartitionData ScanFat32(string p_mode, bool p_cutBigChain = false)
         {
             m_disk.Write("notes.txt", System.Text.Encoding.ASCII.GetBytes("Some notes to preview.\n"));
             m_disk.Write("big.bin", Disk.Bytes(300000, 5));
@@ -28,6 +29,15 @@ namespace Recovery.Tests
             // The next free cluster goes back to the start, so frag.bin fills the hole and goes on after after.bin
             m_disk.Patch("fat.img", 512 + 492, 2, 0, 0, 0);
             m_disk.Mtools("fat.img", "mcopy frag.bin notes.txt big.bin gone.bin ::/", "mdel ::/gone.bin");
+            if (p_cutBigChain)
+            {
+                // BIG.BIN's cluster chain ends at its second cluster, in both FATs
+                uint first = uint.Parse(Regex.Match(Disk.Run("mshowfat", "-i fat.img ::/BIG.BIN", m_disk.Folder), @"<(\d+)").Groups[1].Value);
+                byte[] boot = File.ReadAllBytes(Path.Combine(m_disk.Folder, "fat.img")).Take(512).ToArray();
+                long fat = BitConverter.ToUInt16(boot, 14) * 512L;
+                m_disk.Patch("fat.img", fat + (first + 1) * 4, 0xFF, 0xFF, 0xFF, 0x0F);
+                m_disk.Patch("fat.img", fat + BitConverter.ToUInt32(boot, 36) * 512L + (first + 1) * 4, 0xFF, 0xFF, 0xFF, 0x0F);
+            }
             m_disk.Add(0x0C, "fat.img").Build();
             main = Ui.Start();
             return Ui.Scan(main, 0, p_mode);
@@ -47,12 +57,16 @@ namespace Recovery.Tests
         [Fact]
         public void PreviewWritesTheFileUnderTempAndShowsIt()
         {
-            PartitionData data = ScanFat32(Message.WITHOUTDEL);
+            PartitionData data = ScanFat32(Message.WITHOUTDEL, true);
             Rows(data, "NOTES.TXT");
             data.RecoverContextStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Preview").PerformClick();
             string written = Path.Combine(Application.StartupPath, "temp/sys_hdd_rec/tempery.prinovex.files.NOTES.TXT");
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "notes.txt")), File.ReadAllBytes(written));
             Assert.Equal("Some notes to preview.\n", Ui.PreviewText());
+            // A chain shorter than the file: the clusters are read one after the other instead
+            Rows(data, "BIG.BIN");
+            data.RecoverContextStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == "Preview").PerformClick();
+            Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "big.bin")), File.ReadAllBytes(written.Replace("NOTES.TXT", "BIG.BIN")));
             main.Close();
         }
 
@@ -89,6 +103,11 @@ namespace Recovery.Tests
             Assert.False(File.Exists(Path.Combine(folder, "BIG.BIN")));
             Ui.Recover(data, rows, folder);
             Assert.Equal(File.ReadAllBytes(Path.Combine(m_disk.Folder, "big.bin")), File.ReadAllBytes(Path.Combine(folder, "BIG.BIN")));
+            // Stop pressed while the second file is written: that file is not counted as recovered
+            press = delegate { if (status.Text.StartsWith("Recovered 1")) { status.TextChanged -= press; stop.BeginInvoke((MethodInvoker)stop.PerformClick); } };
+            status.TextChanged += press;
+            Ui.Recover(data, rows, folder);
+            Assert.Equal("Recovery over: 1 file(s) recovered.", status.Text);
             main.Close();
         }
 

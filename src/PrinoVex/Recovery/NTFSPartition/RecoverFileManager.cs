@@ -57,6 +57,7 @@ namespace PrinoVex.Recovery.NTFSPartition
           
              m_objMediater = new MediaterClass();
             XmlConfigurator.Configure();
+            AppDomain.CurrentDomain.UnhandledException -= new UnhandledExceptionEventHandler(WorkerThreadHandler);
             AppDomain.CurrentDomain.UnhandledException += new UnhandledExceptionEventHandler(WorkerThreadHandler);
           	registerEvents();
 
@@ -104,10 +105,9 @@ namespace PrinoVex.Recovery.NTFSPartition
             save += new FileFldFound(saveFile);
             preview += new FileFldFound(previewFile);
             chckThreadEvent += new FileFldFound(checkThreadPool);
-            stopPrg += new FileFldFound(RecoverFileManager_stopPrg);
         }
 
-        private void WorkerThreadHandler(object sender, UnhandledExceptionEventArgs args)
+        private static void WorkerThreadHandler(object sender, UnhandledExceptionEventArgs args)
         {
 
             if (!(args.ExceptionObject is ThreadAbortException))
@@ -142,7 +142,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                     p_Cluster[1] = m_partData.m_objFAT.m_FATbuffer[offset + 01];
                     p_Cluster[2] = m_partData.m_objFAT.m_FATbuffer[offset + 02];
                     p_Cluster[3] = m_partData.m_objFAT.m_FATbuffer[offset + 03];
-                    if ((p_Cluster[0] == 0xff && p_Cluster[1] == 0xff && p_Cluster[2] == 0xff)
+                    if ((BitConverter.ToUInt32(p_Cluster, 0) & 0x0FFFFFFF) >= 0x0FFFFFF7
                         || (p_Cluster[0] == 0 && p_Cluster[1] == 0 && p_Cluster[2] == 0 && p_Cluster[3] == 0))
                     {
                         break;
@@ -185,7 +185,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                 }
             }
 
-            if ((ulong)(m_FATClusterList.Count * (long)bytespercluster) < (ulong)bytespercluster)
+            if ((ulong)(m_FATClusterList.Count * (long)bytespercluster) < p_size)
             {
                 return false;
             }
@@ -205,6 +205,10 @@ namespace PrinoVex.Recovery.NTFSPartition
                                         System.IntPtr.Zero, CREATE_ALWAYS_MODE,
                                         NO_FLAGS,
                                         System.IntPtr.Zero);
+            if (fileHandle.ToInt32() == -1)
+            {
+                return false;
+            }
             m_objMediater.tempfilename = tempPath + p_FileName;
 
             int loopcount = 0, WriteSize = 0;
@@ -424,7 +428,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             }
             catch(Exception ex)
             {
-                return;
+                m_objLogFile.Error(" RecoverFileManager -> saveFile() -> " + ex.Message);
             }
         }
 
@@ -611,13 +615,13 @@ namespace PrinoVex.Recovery.NTFSPartition
                     return true;
                 }
                 Application.DoEvents();
-                return true;
+                return false;
 
             }
             catch (Exception e)
             {
                 m_objLogFile.Error(" RecoverFileManager -> ReadRaw() -> " + e.Message);
-                return true;
+                return false;
             }
 
         }
@@ -888,6 +892,8 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                                                                                     System.IntPtr.Zero);
                                                         tempPath = newPath;
                                                     }
+                                                    if (FileResident.ToInt64() == -1)
+                                                        break;
                                                     int dwBytesWrite = 0;
                                                     WriteFile(FileResident, np, Math.Min(Convert.ToInt32(m_mftAttribs.attr.resident.dwLength), data.Length), &dwBytesWrite, 0);
                                                     SetFileTime(FileResident, ref FileNameRes.n64Create, ref FileNameRes.n64Access, ref FileNameRes.n64Modify);
@@ -991,18 +997,20 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                     cLcn += aa;
                                                 DataRun obj = new DataRun();
                                                 obj.m_SizeinBytes = (uint)n64dataRunLen * m_clustersize * m_BytesPerSector;
-                                                obj.m_StartOffset = (cLcn * 512 * m_clustersize) + objThdParam.m_partOffset;
+                                                obj.m_StartOffset = (cLcn * m_BytesPerSector * m_clustersize) + objThdParam.m_partOffset;
                                                 m_NTFSDataRuns.Add(obj);
 
                                             }
                                         }
                                         if (m_mftAttribs.attr.non_resident.n64RealSize > m_mftAttribs.attr.non_resident.n64AllocSize)
                                         {
-                                            ReadRaw(Convert.ToUInt64(count * 512 * m_clustersize) + objThdParam.m_partOffset, m_mftAttribs.attr.non_resident.n64StreamSize, m_clustersize, objThdParam.m_partName, tempPath, fname);
+                                            if (!ReadRaw(Convert.ToUInt64(count * 512 * m_clustersize) + objThdParam.m_partOffset, m_mftAttribs.attr.non_resident.n64StreamSize, m_clustersize, objThdParam.m_partName, tempPath, fname))
+                                                break;
                                         }
                                         else
                                         {
-                                            ReadRaw(Convert.ToUInt64(count * 512 * m_clustersize) + objThdParam.m_partOffset, m_mftAttribs.attr.non_resident.n64RealSize, m_clustersize, objThdParam.m_partName, tempPath, fname);
+                                            if (!ReadRaw(Convert.ToUInt64(count * 512 * m_clustersize) + objThdParam.m_partOffset, m_mftAttribs.attr.non_resident.n64RealSize, m_clustersize, objThdParam.m_partName, tempPath, fname))
+                                                break;
                                         }
                                         //check file time stamps stratd
                                         m_objMediater = new MediaterClass();
@@ -1167,6 +1175,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 
          public void checkThdPool()
          {
+             stopPrg += new FileFldFound(RecoverFileManager_stopPrg);
              Thread thrdDrives = new Thread(new ThreadStart(checkThreadPool));
              thrdDrives.Start();
          }
@@ -1181,6 +1190,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             {
             } while (!chthreadflag);
             stopPrg();
+            stopPrg -= new FileFldFound(RecoverFileManager_stopPrg);
             chthreadflag = true;
             }
             catch (Exception e)
@@ -1254,7 +1264,8 @@ namespace PrinoVex.Recovery.NTFSPartition
                              UInt64 MFT_offset = Convert.ToUInt64(m_bootStruct.lng_MFTOffset);
                              
                                  m_clustersize = m_bootStruct.by_ClusterSize;
-                                 MFT_offset = MFT_offset * 512 * m_bootStruct.by_ClusterSize;
+                                 m_BytesPerSector = BitConverter.ToUInt16(m_bootStruct.wd_SectorSize, 0);
+                                 MFT_offset = MFT_offset * m_BytesPerSector * m_bootStruct.by_ClusterSize;
 
                                  ReadByteData readObj;
 
@@ -1397,7 +1408,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 
             }
 
-            if (save != null)
+            if (save != null && !chthreadflag)
                 save();
 
             CloseHandle(fileHandle);
@@ -1466,6 +1477,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                 if (!ReadFileData(out bytesRead, startSectorAddress, bytespercluster))
                 {
+                    CloseHandle(fileHandle);
                     return false;
                 }
                 fixed (byte* filebuffer = bytesRead)
@@ -1489,6 +1501,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             {
                 if (!ReadFileData(out bytesRead, startSectorAddress, bytespercluster))
                 {
+                    CloseHandle(fileHandle);
                     return false;
                 }
                 fixed (byte* filebuffer = bytesRead)
@@ -1497,13 +1510,11 @@ namespace PrinoVex.Recovery.NTFSPartition
                     WriteFile(fileHandle, filebuffer, bytesToCopy, &dwBytesWrite, 0);
 
                 }
-
-
-                CloseHandle(fileHandle);
             }
+            CloseHandle(fileHandle);
 
 
-            if (save != null)
+            if (save != null && !chthreadflag)
                 save();
             return true;
         }
