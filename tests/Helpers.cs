@@ -39,6 +39,7 @@ namespace Recovery.Tests
             ProcessStartInfo start = new ProcessStartInfo(p_program, p_arguments);
             start.WorkingDirectory = p_folder;
             start.UseShellExecute = false;
+            start.EnvironmentVariables["LANG"] = "C.UTF-8";
             start.RedirectStandardOutput = start.RedirectStandardError = true;
             Process process = Process.Start(start);
             string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();

@@ -14,7 +14,7 @@ namespace Recovery.Tests
         {
             Disk disk = new Disk();
             disk.Write("multi.bin", Disk.Bytes(5000, 11));
-            disk.Add(0x0C, disk.Fat32("fat.img", "SAVED", "mmd ::/DOCS", "mcopy multi.bin ::/DOCS/")).Build();
+            disk.Add(0x0C, disk.Fat32("fat.img", "SAVED", "mmd ::/Café", "mcopy multi.bin ::/Café/")).Build();
             FrmMain main = Ui.Start();
             Ui.Scan(main, 0, Message.WITHOUTDEL);
             Assert.Single(Ui.Answering(DialogResult.OK, main.SaveScan));
@@ -22,7 +22,7 @@ namespace Recovery.Tests
             PartitionData data = null;
             Assert.Single(Ui.Answering(DialogResult.Yes, () => data = main.RecoverPartition()));
             Assert.Null(data.pgCtrl);
-            Assert.Equal(new[] { "MULTI.BIN" }, Ui.Browse(data, "DOCS"));
+            Assert.Equal(new[] { "MULTI.BIN" }, Ui.Browse(data, "Café"));
             string folder = Path.Combine(disk.Folder, "out");
             Directory.CreateDirectory(folder);
             data.recoverRows(data.m_dtFiles.Select("[File Name] = 'MULTI.BIN'").ToList(), folder, null);

@@ -44,11 +44,10 @@ namespace PrinoVex.Recovery.NTFSPartition
 
             try
             {
-                // A short name such as "C:" is used unchanged, giving e.g. "C:.scan".
-                if (p_PartName.Length > 2)
+                // A name of up to four characters such as "C:" is used unchanged, giving e.g. "C:.scan".
+                if (p_PartName.Length > 4)
                 {
-                    // A name longer than two characters loses its first four characters, so a name
-                    // of three characters throws here and leaves fileName empty.
+                    // A longer name loses its first four characters, the "\\.\" of a device name.
                     fileName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + @"\SaveFiles\" + p_PartName.Remove(0, 4) + ".scan";
                 }
                 else
@@ -115,7 +114,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             //// Creates a new instance of an class XmlTextWriter
             //// Passess the output file name and encoding of the file as a parameters
 
-            XmlTextWriter textWritter = new XmlTextWriter(fileName, System.Text.Encoding.ASCII);
+            XmlTextWriter textWritter = new XmlTextWriter(fileName, System.Text.Encoding.UTF8);
 
             //// Sets the starting of an element called TreeView
 
@@ -221,7 +220,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             {
                 // Trims the name the same way as the constructor so the table name matches the
                 // saved file's stem.
-                if (p_count.Length > 2)
+                if (p_count.Length > 4)
                 {
                     p_count = p_count.Remove(0, 4);
                 }
