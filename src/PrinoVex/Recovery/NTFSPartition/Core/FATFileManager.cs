@@ -21,7 +21,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         public delegate void FileorFolderFound();
         public event FileorFolderFound folderFound;
         public event FileorFolderFound fileFound;
-        public event FileorFolderFound stopProgresBar;
+        public event FileorFolderFound stopProgressBar;
         public event FileorFolderFound startProgressBar;
         public event FileorFolderFound LastCount;
         private bool                    m_threadFlag;
@@ -68,20 +68,20 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             folderFound += new FileorFolderFound(updateDataTable);
             fileFound += new FileorFolderFound(this.updateCount);
             startProgressBar += new FileorFolderFound(StartProgressBar);
-            stopProgresBar += new FileorFolderFound(StopProgressBar);
+            stopProgressBar += new FileorFolderFound(StopProgressBar);
         }
         //Removes invalid characters from a sting
         private string removeInvalidChar(string p_FileName)
         {
-            bool p = true;
+            bool firstPass = true;
             char[] invalidFileNameChars = System.IO.Path.InvalidPathChars;
             char FileNameChar = '?';
             foreach (char c in invalidFileNameChars)
             {
                 p_FileName = p_FileName.Replace(c, '_');
-                if (p)
+                if (firstPass)
                 {
-                    p = false;
+                    firstPass = false;
                     p_FileName = p_FileName.Replace(FileNameChar, '_');
                 }
             }
@@ -130,12 +130,12 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         //To get file name from long and short data
         private string GetFileName(IntPtr p_ptrtoBuff)
         {
-            FATLongEntry FLE = new FATLongEntry();
-            FLE = (FATLongEntry)Marshal.PtrToStructure(p_ptrtoBuff, typeof(FATLongEntry));
+            FATLongEntry longEntry = new FATLongEntry();
+            longEntry = (FATLongEntry)Marshal.PtrToStructure(p_ptrtoBuff, typeof(FATLongEntry));
             return System.Text.Encoding.Unicode.GetString(StringToByteArray(
-                          System.BitConverter.ToString(FLE.FileNameFirstPart).Replace("-", "")
-                         +  System.BitConverter.ToString(FLE.FileNameSecondPart).Replace("-", "")
-                         + System.BitConverter.ToString(FLE.FileNameThirdPart).Replace("-", ""))).Replace("\0","").Replace("\uFFFF", "");
+                          System.BitConverter.ToString(longEntry.FileNameFirstPart).Replace("-", "")
+                         +  System.BitConverter.ToString(longEntry.FileNameSecondPart).Replace("-", "")
+                         + System.BitConverter.ToString(longEntry.FileNameThirdPart).Replace("-", ""))).Replace("\0","").Replace("\uFFFF", "");
         }
         //Scanning Logical Partition
         public unsafe bool ScanPartition(string p_partitionname, string p_drive, string p_offset, TreeView p_DirStruct, DataGridView p_dgfilelist, bool p_showDeletedItems, string p_sizeofPartition)
@@ -216,7 +216,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             }
                             else
                             {
-                                threadInstance = new Thread(new ParameterizedThreadStart(ReadFomattedFATCompletely));
+                                threadInstance = new Thread(new ParameterizedThreadStart(ReadFormattedFATCompletely));
                             }
                             ThreadData thrdParm = new ThreadData(p_partitionname, p_drive, RootDirOffset + Convert.ToUInt64(p_offset), p_parentNode, p_dgfilelist, m_objdtFiles, false,m_objPartitionData,p_showDeletedItems, p_offset, partitionSize);
                             threadInstance.Start(thrdParm);
@@ -282,8 +282,8 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             int buffCount = 0;
             bool fileIsNotEmpty = true;
             bool flag = true;
-            bool notVeryfirstTime = false;
-            string garbage = null;
+            bool hasLongName = false;
+            string longName = null;
             m_TotalBytesRead = 0;
             byte[] buffer = null;
             ArrayList ClusterChain = null;
@@ -371,19 +371,19 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 {
                                     NodeDt = new DirectoryTable();
                                     string directory = null;
-                                    if (notVeryfirstTime)
+                                    if (hasLongName)
                                     {
-                                        if (!String.IsNullOrEmpty(garbage))
+                                        if (!String.IsNullOrEmpty(longName))
                                         {
-                                            directory = garbage;
+                                            directory = longName;
                                         }
                                         else
                                         {
                                             directory = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                             directory += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                         }
-                                        garbage = null;
-                                        notVeryfirstTime = false;
+                                        longName = null;
+                                        hasLongName = false;
                                     }
                                     else
                                     {
@@ -438,28 +438,28 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 }
                                 else if (STEntry.FileAttributes == 15)
                                 {
-                                    notVeryfirstTime = true;
-                                    string p1PartOfName = GetFileName(p1);
-                                    garbage = p1PartOfName + garbage;
+                                    hasLongName = true;
+                                    string namePart = GetFileName(p1);
+                                    longName = namePart + longName;
                                 }
                                 else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                                 {
                                     if ((STEntry.FileAttributes & 8) != 8 && (STEntry.FileAttributes & 16) != 16 && STEntry.FileAttributes != 15)
                                     {
                                         FileMetaData p_file = new FileMetaData();
-                                        if (notVeryfirstTime)
+                                        if (hasLongName)
                                         {
-                                            if (!String.IsNullOrEmpty(garbage))
+                                            if (!String.IsNullOrEmpty(longName))
                                             {
-                                                p_file.m_Name = garbage;
+                                                p_file.m_Name = longName;
                                             }
                                             else
                                             {
                                                 p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                                 p_file.m_Name += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                             }
-                                            garbage = null;
-                                            notVeryfirstTime = false;
+                                            longName = null;
+                                            hasLongName = false;
                                         }
                                         else
                                         {
@@ -554,7 +554,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             while (traverseSubDirectories())
             {
             }
-            stopProgresBar();
+            stopProgressBar();
             m_objSubDirectories.Clear();
             m_SequenceNo = 1;
             m_TotalBytesRead = 0;
@@ -565,8 +565,8 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             byte[] buffer = null;
             bool isDeleted = false;
             bool notEmpty = true;
-            bool notVeryfirstTime = false;
-            string garbage = null;
+            bool hasLongName = false;
+            string longName = null;
             NodeData objT = new NodeData();
             DirectoryTable dt = null;
             DirectoryTable babydt = null;
@@ -645,19 +645,19 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 {
                                     babydt = new DirectoryTable();
                                     string directory = null;
-                                    if (notVeryfirstTime)
+                                    if (hasLongName)
                                     {
-                                        if (!String.IsNullOrEmpty(garbage))
+                                        if (!String.IsNullOrEmpty(longName))
                                         {
-                                            directory = garbage;
+                                            directory = longName;
                                         }
                                         else
                                         {
                                             directory = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                             directory += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                         }
-                                        garbage = null;
-                                        notVeryfirstTime = false;
+                                        longName = null;
+                                        hasLongName = false;
                                     }
                                     else
                                     {
@@ -705,28 +705,28 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 }
                                 else if (STEntry.FileAttributes == 15)
                                 {
-                                    notVeryfirstTime = true;
-                                    string p1PartOfName = GetFileName(p1);
-                                    garbage = p1PartOfName + garbage;
+                                    hasLongName = true;
+                                    string namePart = GetFileName(p1);
+                                    longName = namePart + longName;
                                 }
                                 else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                                 {
                                     if ((STEntry.FileAttributes & 8) != 8 && (STEntry.FileAttributes & 16) != 16 && STEntry.FileAttributes != 15)
                                     {
                                         FileMetaData p_file = new FileMetaData();
-                                        if (notVeryfirstTime)
+                                        if (hasLongName)
                                         {
-                                            if (!String.IsNullOrEmpty(garbage))
+                                            if (!String.IsNullOrEmpty(longName))
                                             {
-                                                p_file.m_Name = garbage;
+                                                p_file.m_Name = longName;
                                             }
                                             else
                                             {
                                                 p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                                 p_file.m_Name += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                             }
-                                            garbage = null;
-                                            notVeryfirstTime = false;
+                                            longName = null;
+                                            hasLongName = false;
                                         }
                                         else
                                         {
@@ -838,20 +838,20 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         //For Deleted Items
         private unsafe bool getDirectoryEntries(ulong p_ulDIROffset, TreeNode p_rootNode, string p_rootNodeSeqNo)
         {
-            bool p = true;
-            bool garbageName = false;
+            bool notEmpty = true;
+            bool hasLongName = false;
             UInt32 totalOffset = 0;
             UInt16 BpS = BitConverter.ToUInt16(m_fat_boot_sector.BytePerSector, 0);
             UInt32 size = (UInt32)BpS * (UInt32)Convert.ToUInt16(m_fat_boot_sector.SectorPerCluster);
             byte[] buffer = null;
-            string garbage = null;
+            string longName = null;
             NodeData objT = null;
             TreeNode folder = null;
             DirectoryTable Dt = null;
 
             if (ReadFileData(out buffer, p_ulDIROffset, size))
             {
-                while (totalOffset < size && p != false && !m_threadFlag)
+                while (totalOffset < size && notEmpty != false && !m_threadFlag)
                 {
                     fixed (byte* tempBufferPtr = buffer)
                     {
@@ -870,7 +870,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             totalOffset = totalOffset + 32;
                             if (STEntry.FileName[0] != 0x2E || STEntry.FileName[1] != 0x2E)
                             {
-                                p = false;
+                                notEmpty = false;
                             }
                             else
                             {
@@ -881,9 +881,9 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                         }
                         if (totalOffset > m_objThreadParam.sizeofPartition || (STEntry.FileName[0] == 0 && STEntry.FileAttributes == 0))
                         {
-                            p = false;
+                            notEmpty = false;
                         }
-                        else if (p)
+                        else if (notEmpty)
                         {
                             if ((STEntry.FileAttributes & 8) == 8 && STEntry.FileAttributes != 15)
                             {
@@ -910,19 +910,19 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             {
                                 Dt = new DirectoryTable();
                                 string directory = null;
-                                if (garbageName)
+                                if (hasLongName)
                                 {
-                                    if (!String.IsNullOrEmpty(garbage))
+                                    if (!String.IsNullOrEmpty(longName))
                                     {
-                                        directory = garbage;
+                                        directory = longName;
                                     }
                                     else
                                     {
                                         directory = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                         directory += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                     }
-                                    garbage = null;
-                                    garbageName = false;
+                                    longName = null;
+                                    hasLongName = false;
                                 }
                                 else
                                 {
@@ -970,28 +970,28 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             }
                             else if (STEntry.FileAttributes == 15)
                             {
-                                garbageName = true;
-                                string p1PartOfName = GetFileName(p1);
-                                garbage = p1PartOfName + garbage;
+                                hasLongName = true;
+                                string namePart = GetFileName(p1);
+                                longName = namePart + longName;
                             }
                             else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                             {
                                 if ((STEntry.FileAttributes & 8) != 8 && (STEntry.FileAttributes & 16) != 16 && STEntry.FileAttributes != 15)
                                 {
                                     FileMetaData p_file = new FileMetaData();
-                                    if (garbageName)
+                                    if (hasLongName)
                                     {
-                                        if (!String.IsNullOrEmpty(garbage))
+                                        if (!String.IsNullOrEmpty(longName))
                                         {
-                                            p_file.m_Name = garbage;
+                                            p_file.m_Name = longName;
                                         }
                                         else
                                         {
                                             p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                             p_file.m_Name += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                         }
-                                        garbage = null;
-                                        garbageName = false;
+                                        longName = null;
+                                        hasLongName = false;
                                     }
                                     else
                                     {
@@ -1047,12 +1047,12 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 }
                                 else
                                 {
-                                    p = false;
+                                    notEmpty = false;
                                 }
                             }
                             else
                             {
-                                p = false;
+                                notEmpty = false;
                             }
                             try
                             {
@@ -1082,8 +1082,8 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         {
             byte[] buffer = null;
             bool notEmpty = true;
-            bool notVeryfirstTime = false;
-            string garbage = null;
+            bool hasLongName = false;
+            string longName = null;
             ulong totalOffset = 0;
             NodeData objT = new NodeData();
             DirectoryTable dt = null;
@@ -1161,19 +1161,19 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             {
                                 baby_dt = new DirectoryTable();
                                 string directory = null;
-                                if (notVeryfirstTime)
+                                if (hasLongName)
                                 {
-                                    if (!String.IsNullOrEmpty(garbage))
+                                    if (!String.IsNullOrEmpty(longName))
                                     {
-                                        directory = garbage;
+                                        directory = longName;
                                     }
                                     else
                                     {
                                         directory = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                         directory += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                     }
-                                    garbage = null;
-                                    notVeryfirstTime = false;
+                                    longName = null;
+                                    hasLongName = false;
                                 }
                                 else
                                 {
@@ -1213,28 +1213,28 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             }
                             else if (STEntry.FileAttributes == 15)
                             {
-                                notVeryfirstTime = true;
-                                string p1PartOfName = GetFileName(p1);
-                                garbage = p1PartOfName + garbage;
+                                hasLongName = true;
+                                string namePart = GetFileName(p1);
+                                longName = namePart + longName;
                             }
                             else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                             {
                                 if ((STEntry.FileAttributes & 8) != 8 && (STEntry.FileAttributes & 16) != 16 && STEntry.FileAttributes != 15)
                                 {
                                     FileMetaData p_file = new FileMetaData();
-                                    if (notVeryfirstTime)
+                                    if (hasLongName)
                                     {
-                                        if (!String.IsNullOrEmpty(garbage))
+                                        if (!String.IsNullOrEmpty(longName))
                                         {
-                                            p_file.m_Name = garbage;
+                                            p_file.m_Name = longName;
                                         }
                                         else
                                         {
                                             p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                             p_file.m_Name += System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                         }
-                                        garbage = null;
-                                        notVeryfirstTime = false;
+                                        longName = null;
+                                        hasLongName = false;
                                     }
                                     else
                                     {
@@ -1310,7 +1310,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             return true;
         }
         //Read Every sector to look for deleted items
-        private void ReadFomattedFATCompletely(object p_objThreadParam)
+        private void ReadFormattedFATCompletely(object p_objThreadParam)
         {
             bool schFlag = true;
             bool flag=true;
@@ -1373,9 +1373,9 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             }
             catch (Exception p_e)
             {
-                m_objLogFile.Error("FATFileManager -> ReadFomattedFATCompletely() -> "+p_e.Message);
+                m_objLogFile.Error("FATFileManager -> ReadFormattedFATCompletely() -> "+p_e.Message);
             }
-            stopProgresBar();
+            stopProgressBar();
             m_allDIRMarkers.Clear();
             m_objSubDirectories.Clear();
             m_SequenceNo = 1;
@@ -1433,7 +1433,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         //Read fat table from a specific number
         private bool readFATTable(UInt32 p_StartClusterNo, out ArrayList p_ClusterChain)
         {
-            UInt64 StartClusterNo;
+            UInt64 entryOffset;
             p_ClusterChain = null;
             if (m_objPartitionData != null)
             {
@@ -1443,24 +1443,24 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                 while (true)
                 {
                     byte[] tempBuffer = new byte[4];
-                    StartClusterNo = (UInt64)p_StartClusterNo * 4;
-                    if (StartClusterNo + 3 >= (UInt64)m_FATbuffer.Length || (UInt64)p_ClusterChain.Count > fatEntryCount)
+                    entryOffset = (UInt64)p_StartClusterNo * 4;
+                    if (entryOffset + 3 >= (UInt64)m_FATbuffer.Length || (UInt64)p_ClusterChain.Count > fatEntryCount)
                     {
                         return false;
                     }
-                    tempBuffer[0] = m_FATbuffer[StartClusterNo];
-                    tempBuffer[1] = m_FATbuffer[StartClusterNo + 1];
-                    tempBuffer[2] = m_FATbuffer[StartClusterNo + 2];
-                    tempBuffer[3] = m_FATbuffer[StartClusterNo + 3];
+                    tempBuffer[0] = m_FATbuffer[entryOffset];
+                    tempBuffer[1] = m_FATbuffer[entryOffset + 1];
+                    tempBuffer[2] = m_FATbuffer[entryOffset + 2];
+                    tempBuffer[3] = m_FATbuffer[entryOffset + 3];
                     if ((BitConverter.ToUInt32(tempBuffer, 0) & 0x0FFFFFFF) >= 0x0FFFFFF7)
                     {
                         break;
                     }
-                    UInt32 tempStr = BitConverter.ToUInt32(tempBuffer, 0);
-                    if (tempStr != 0)
+                    UInt32 nextCluster = BitConverter.ToUInt32(tempBuffer, 0);
+                    if (nextCluster != 0)
                     {
-                        p_ClusterChain.Add(tempStr);
-                        p_StartClusterNo = tempStr;
+                        p_ClusterChain.Add(nextCluster);
+                        p_StartClusterNo = nextCluster;
                     }
                     else
                     {
@@ -1538,7 +1538,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                 if (PrinoVex.Gadgets.Util.ShowAlert(DIALOGCAPTION, "Are you sure you want to stop the Recovery Process?", Choice.YESNO) == DialogResult.Yes)
                 {
                     m_threadFlag = p_Flag;
-                    stopProgresBar();
+                    stopProgressBar();
                     return true;
                 }
                 return false;
@@ -1546,7 +1546,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             else
             {
                 m_threadFlag = true;
-                stopProgresBar();
+                stopProgressBar();
                 return true;
             }
         }
