@@ -11,20 +11,20 @@ namespace PrinoVex.Recovery.NTFSPartition.Core
     public class ThreadData
     {
         public string partitionName;
-        public string drive1;
-        public UInt64 offset1;
+        public string drive;
+        public UInt64 rootDirOffset;
         public TreeNode rootNode;
-        public DataTable datab;
+        public DataTable dtFiles;
         public PartitionData objPdata;
         public UInt64 sizeofPartition;
 
-        public ThreadData(string p_partitionName, string p_drive, UInt64 p_offset, TreeNode p_rootNode, DataGridView p_grid, DataTable p_datab, bool p_flag, PartitionData p_objPdata, bool p_showDeleted, string p_partitionOffset, UInt64 p_sizeofPartition)
+        public ThreadData(string p_partitionName, string p_drive, UInt64 p_rootDirOffset, TreeNode p_rootNode, DataGridView p_grid, DataTable p_dtFiles, bool p_flag, PartitionData p_objPdata, bool p_showDeleted, string p_partitionOffset, UInt64 p_sizeofPartition)
         {
             partitionName = p_partitionName;
-            drive1 = p_drive;
-            offset1 = p_offset;
+            drive = p_drive;
+            rootDirOffset = p_rootDirOffset;
             rootNode = p_rootNode;
-            datab = p_datab;
+            dtFiles = p_dtFiles;
             objPdata = p_objPdata;
             sizeofPartition = p_sizeofPartition;
         }

@@ -293,7 +293,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             m_objThreadParam = (ThreadData)p_objThreadParam;
             m_objMediater.objcurrPData = m_objThreadParam.objPdata;
             m_objMediater.threadFlag = false;
-            m_objdtFiles = m_objThreadParam.datab;
+            m_objdtFiles = m_objThreadParam.dtFiles;
             TreeNode thrdrootnode = m_objThreadParam.rootNode;
             NodeData objT = new NodeData();
             objT.setNodeData("root", m_objdtFiles.TableName, true);
@@ -498,7 +498,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                               NodeDt.m_ParentNode.FullPath, 
                                                                               true, 
                                                                               tempStart.ToString(),
-                                                                              m_objThreadParam.drive1,
+                                                                              m_objThreadParam.drive,
 																			  false
                             });
                                         }
@@ -516,7 +516,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                               NodeDt.m_ParentNode.FullPath, 
                                                                               false, 
                                                                               tempStart.ToString(),
-                                                                              m_objThreadParam.drive1,
+                                                                              m_objThreadParam.drive,
 																			  false
                             });
                                         }
@@ -769,7 +769,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                                   dt.m_ParentNode.FullPath, 
                                                                                   true, 
                                                                                   tempStart.ToString(),
-                                                                                  m_objThreadParam.drive1,
+                                                                                  m_objThreadParam.drive,
 																				  false
                                 });
                                             }
@@ -787,7 +787,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                                   dt.m_ParentNode.FullPath, 
                                                                                   false, 
                                                                                   tempStart.ToString(),
-                                                                                  m_objThreadParam.drive1,
+                                                                                  m_objThreadParam.drive,
 																				  false
                                 });
                                             }
@@ -1030,7 +1030,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                           p_rootNode.FullPath, 
                                                                           true, 
                                                                           tempStart.ToString(),
-                                                                          m_objThreadParam.drive1,
+                                                                          m_objThreadParam.drive,
 																          false
                         });
                                     }
@@ -1273,7 +1273,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                           dt.m_ParentNode.FullPath, 
                                                                           true, 
                                                                           tempStart.ToString(),
-                                                                          m_objThreadParam.drive1,
+                                                                          m_objThreadParam.drive,
 																		  false
                         });
                                     if (fileFound != null)
@@ -1312,25 +1312,25 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         //Read Every sector to look for deleted items
         private void ReadFormattedFATCompletely(object p_objThreadParam)
         {
-            bool schFlag = true;
+            bool rootPending = true;
             bool flag=true;
             byte[] buffer = null;
-            UInt32 blockIterator =65536;
-            UInt32 globalblockIterator=65536;
+            UInt32 blockSize =65536;
+            UInt32 blockOffset=blockSize;
             ulong totalBytes=0;
             ulong sectorCounter = 0;
-            ulong currSectorNo = 0;
+            ulong currOffset = 0;
             NodeData objT=null;
             TreeNode thrdrootnode = null;
             m_allDIRMarkers = new ArrayList();
-            m_TotalBytesRead = 65536;
+            m_TotalBytesRead = blockSize;
             m_objThreadParam = (ThreadData)p_objThreadParam;
             m_objMediater.objcurrPData = m_objThreadParam.objPdata;
             m_objMediater.threadFlag = false;
-            m_objdtFiles = m_objThreadParam.datab;
-            currSectorNo = m_objThreadParam.offset1;
+            m_objdtFiles = m_objThreadParam.dtFiles;
+            currOffset = m_objThreadParam.rootDirOffset;
             m_objThreadParam.objPdata.SizeofPartition = m_objThreadParam.sizeofPartition.ToString();
-            totalBytes = m_objThreadParam.offset1 - Convert.ToUInt64(m_objPartitionData.partoffset);
+            totalBytes = m_objThreadParam.rootDirOffset - Convert.ToUInt64(m_objPartitionData.partoffset);
             if(flag)
             {
                 startProgressBar();
@@ -1344,22 +1344,22 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             {
                 do
                 {
-                    if (globalblockIterator == blockIterator)
+                    if (blockOffset == blockSize)
                     {
-                        ReadFileData(out buffer, currSectorNo, blockIterator);
-                        globalblockIterator = 0;
-                        currSectorNo = currSectorNo + blockIterator;
+                        ReadFileData(out buffer, currOffset, blockSize);
+                        blockOffset = 0;
+                        currOffset = currOffset + blockSize;
                         if (!m_threadFlag)
                             m_objThreadParam.objPdata.pgCtrl.Invoke(new Progress.TotalBytesReadFAT(m_objThreadParam.objPdata.pgCtrl.TotalRead), new object[] { this });
                     }
-                    if (buffer[globalblockIterator] != 0 && buffer[globalblockIterator + 11] != 0 && buffer[globalblockIterator + 32] != 0 && buffer[globalblockIterator + 32 + 1] != 0 && buffer[globalblockIterator + 32 + 11] != 0 && schFlag)
+                    if (buffer[blockOffset] != 0 && buffer[blockOffset + 11] != 0 && buffer[blockOffset + 32] != 0 && buffer[blockOffset + 32 + 1] != 0 && buffer[blockOffset + 32 + 11] != 0 && rootPending)
                     {
-                        schFlag=false;
-                        getDirectoryEntries(m_objThreadParam.offset1, thrdrootnode,m_SequenceNo.ToString());
+                        rootPending=false;
+                        getDirectoryEntries(m_objThreadParam.rootDirOffset, thrdrootnode,m_SequenceNo.ToString());
                     }
-                    if (buffer[globalblockIterator] == 0x2E && buffer[globalblockIterator + 11] == 0x10 && buffer[globalblockIterator + 32] == 0x2E && buffer[globalblockIterator + 32 + 1] == 0x2E && buffer[globalblockIterator + 32 + 11] == 0x10)
+                    if (buffer[blockOffset] == 0x2E && buffer[blockOffset + 11] == 0x10 && buffer[blockOffset + 32] == 0x2E && buffer[blockOffset + 32 + 1] == 0x2E && buffer[blockOffset + 32 + 11] == 0x10)
                     {
-                        UInt64 dirOffset = currSectorNo - blockIterator + globalblockIterator;
+                        UInt64 dirOffset = currOffset - blockSize + blockOffset;
                         if (!m_allDIRMarkers.Contains(dirOffset) && !m_threadFlag)
                         {
                             m_allDIRMarkers.Add(dirOffset);
@@ -1368,7 +1368,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                         }
                     }
                     sectorCounter = sectorCounter + 512;
-                    globalblockIterator = globalblockIterator + 512;
+                    blockOffset = blockOffset + 512;
                 } while (totalBytes + sectorCounter < m_objThreadParam.sizeofPartition);
             }
             catch (Exception p_e)
