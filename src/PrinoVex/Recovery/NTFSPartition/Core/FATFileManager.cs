@@ -130,8 +130,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         //To get file name from long and short data
         private string GetFileName(IntPtr p_ptrtoBuff)
         {
-            FATLongEntry longEntry = new FATLongEntry();
-            longEntry = (FATLongEntry)Marshal.PtrToStructure(p_ptrtoBuff, typeof(FATLongEntry));
+            FATLongEntry longEntry = (FATLongEntry)Marshal.PtrToStructure(p_ptrtoBuff, typeof(FATLongEntry));
             return System.Text.Encoding.Unicode.GetString(StringToByteArray(
                           System.BitConverter.ToString(longEntry.FileNameFirstPart).Replace("-", "")
                          +  System.BitConverter.ToString(longEntry.FileNameSecondPart).Replace("-", "")
@@ -185,21 +184,19 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                         ReadBoot = Convert.ToUInt64(p_offset) + 512;
                     }
                     IntPtr p1 = new IntPtr(tempBufferPtr);
-                    UInt64 bootoffset = Convert.ToUInt64(3072);
-                    moveptr(hDevice,Convert.ToUInt64(bootoffset));
+                    moveptr(hDevice, 3072);
                     DllImportClass.ReadFile(hDevice, tempBufferPtr, 512, &bytesread, 0);
                     p1 = new IntPtr(tempBufferPtr);
 
                     moveptr(hDevice,ReadBoot);
                     Marshal.Copy(Buffer,0,p1,84);
-                    m_fat_boot_sector = new FATBootSector();
 
                     m_fat_boot_sector = (FATBootSector)Marshal.PtrToStructure(p1, typeof(FATBootSector));
                     if ((m_fat_boot_sector.JumpInstruction[0] == 0xEB && m_fat_boot_sector.JumpInstruction[1] == 0x58 && m_fat_boot_sector.JumpInstruction[2] == 0x90) || (m_fat_boot_sector.JumpInstruction[0] == 0xEB && m_fat_boot_sector.JumpInstruction[1] == 0x00 && m_fat_boot_sector.JumpInstruction[2] == 0x90))
                     {
-                        UInt32 reservedSectors = Convert.ToUInt32(m_fat_boot_sector.ReservedSectorCount);
-                        UInt32 sectorsPerFAT = Convert.ToUInt32(m_fat_boot_sector.SectorPerFAT.ToString());
-                        UInt32 totalFATS = Convert.ToUInt32(m_fat_boot_sector.NumberOfFATS.ToString());
+                        UInt32 reservedSectors = m_fat_boot_sector.ReservedSectorCount;
+                        UInt32 sectorsPerFAT = m_fat_boot_sector.SectorPerFAT;
+                        UInt32 totalFATS = m_fat_boot_sector.NumberOfFATS;
                         int bytespersec = BitConverter.ToInt16(m_fat_boot_sector.BytePerSector, 0);
                         UInt32 sectorsPerCluster = Convert.ToUInt32(m_fat_boot_sector.SectorPerCluster);
                         UInt64 partitionSize = Convert.ToUInt64(p_sizeofPartition);
@@ -302,7 +299,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
             int bytespersec = BitConverter.ToInt16(m_fat_boot_sector.BytePerSector, 0);
             UInt64 FirstFATOffset = Convert.ToUInt64(m_objPartitionData.m_PartitionInfo.partitionOffset) + ((ulong)m_objPartitionData.m_objFAT.m_fat_boot_sector.ReservedSectorCount * (ushort)bytespersec);
             ReadFileData(out m_FATbuffer, FirstFATOffset, Convert.ToUInt64(m_fat_boot_sector.SectorPerFAT * bytespersec));
-            readFATTable(Convert.ToUInt32(2), out ClusterChain);
+            readFATTable(2, out ClusterChain);
             if (ClusterChain == null || ClusterChain.Count == 0)
             {
                 return;
@@ -330,9 +327,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             IntPtr p1 = new IntPtr(tempBufferPtr);
                             Marshal.Copy(buffer, loopCount, p1, 32);
 
-                            FATShortEntry STEntry= new FATShortEntry();
-
-                            STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
+                            FATShortEntry STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
 
                             if (m_TotalBytesRead > m_objThreadParam.sizeofPartition || (STEntry.FileName[0] == 0 && STEntry.FileAttributes == 0))
                             {
@@ -423,24 +418,23 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                     }
                                     NodeDt.m_SequenceNo = m_SequenceNo;
                                     NodeDt.m_ParentNode = tnode;
-                                    UInt32 tempStart = 0;
+                                    UInt32 startCluster = 0;
                                     if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                     {
-                                        tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                        startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                     }
                                     else
                                     {
-                                        tempStart = Convert.ToUInt32(STEntry.Location);
+                                        startCluster = STEntry.Location;
                                     }
-                                    readFATTable(tempStart, out NodeDt.m_ClusterChain);
+                                    readFATTable(startCluster, out NodeDt.m_ClusterChain);
                                     m_objSubDirectories.Enqueue(NodeDt);
                                     m_SequenceNo++;
                                 }
                                 else if (STEntry.FileAttributes == 15)
                                 {
                                     hasLongName = true;
-                                    string namePart = GetFileName(p1);
-                                    longName = namePart + longName;
+                                    longName = GetFileName(p1) + longName;
                                 }
                                 else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                                 {
@@ -466,7 +460,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                             p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                             p_file.m_Name = p_file.m_Name + "." + System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                         }
-                                        p_file.m_Size = (UInt32)STEntry.SizeOfFile;
+                                        p_file.m_Size = STEntry.SizeOfFile;
                                         p_file.m_Name = removeInvalidChar(p_file.m_Name);
                                         p_file.m_CreateDateTime = GetDateTime(STEntry.CreateDate, STEntry.CreateTime);
                                         p_file.m_LastModifiedDateTime = GetDateTime(STEntry.ModifyDate, STEntry.ModifyTime);
@@ -475,14 +469,14 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                         {
                                             p_file.m_Type = p_file.m_Name.Substring(extnLen + 1, p_file.m_Name.Length - extnLen - 1);
                                         }
-                                        UInt32 tempStart = 0;
+                                        UInt32 startCluster = 0;
                                         if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                         {
-                                            tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                            startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                         }
                                         else
                                         {
-                                            tempStart = Convert.ToUInt32(STEntry.Location);
+                                            startCluster = STEntry.Location;
                                         }
                                         if (STEntry.FileName[0] == 0xE5)
                                         {
@@ -492,12 +486,12 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                               p_file.m_Size, 
                                                                               p_file.m_Type, 
                                                                               p_file.m_CreateDateTime, 
-                                                                              1.ToString(), 
+                                                                              "1", 
                                                                               p_file.m_LastModifiedDateTime, 
-                                                                              1.ToString(),
+                                                                              "1",
                                                                               NodeDt.m_ParentNode.FullPath, 
                                                                               true, 
-                                                                              tempStart.ToString(),
+                                                                              startCluster.ToString(),
                                                                               m_objThreadParam.drive,
 																			  false
                             });
@@ -510,12 +504,12 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                               p_file.m_Size, 
                                                                               p_file.m_Type, 
                                                                               p_file.m_CreateDateTime, 
-                                                                              1.ToString(), 
+                                                                              "1", 
                                                                               p_file.m_LastModifiedDateTime, 
-                                                                              1.ToString(),
+                                                                              "1",
                                                                               NodeDt.m_ParentNode.FullPath, 
                                                                               false, 
-                                                                              tempStart.ToString(),
+                                                                              startCluster.ToString(),
                                                                               m_objThreadParam.drive,
 																			  false
                             });
@@ -604,13 +598,11 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             if (clusChainCounter == 0 && i == 0)
                             {
                                 Marshal.Copy(buffer, i, p1, 32);
-                                STEntry = new FATShortEntry();
                                 STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                                 i = i + 32;
                                 if (STEntry.FileName[0] == 0x2E)
                                 {
                                     Marshal.Copy(buffer, i, p1, 32);
-                                    STEntry = new FATShortEntry();
                                     STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                                     i = i + 32;
                                     if (STEntry.FileName[0] != 0x2E || STEntry.FileName[1] != 0x2E)
@@ -620,7 +612,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                     else
                                     {
                                         Marshal.Copy(buffer, i, p1, 32);
-                                        STEntry = new FATShortEntry();
                                         STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                                     }
                                 }
@@ -632,7 +623,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             else
                             {
                                 Marshal.Copy(buffer, i, p1, 32);
-                                STEntry = new FATShortEntry();
                                 STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                             }
                             if (m_TotalBytesRead > m_objThreadParam.sizeofPartition || (STEntry.FileName[0] == 0 && STEntry.FileAttributes == 0))
@@ -690,24 +680,23 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                     }
                                     babydt.m_SequenceNo = m_SequenceNo;
                                     babydt.m_ParentNode = tnode;
-                                    UInt32 tempStart = 0;
+                                    UInt32 startCluster = 0;
                                     if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                     {
-                                        tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                        startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                     }
                                     else
                                     {
-                                        tempStart = Convert.ToUInt32(STEntry.Location);
+                                        startCluster = STEntry.Location;
                                     }
-                                    readFATTable(tempStart, out babydt.m_ClusterChain);
+                                    readFATTable(startCluster, out babydt.m_ClusterChain);
                                     m_objSubDirectories.Enqueue(babydt);
                                     m_SequenceNo++;
                                 }
                                 else if (STEntry.FileAttributes == 15)
                                 {
                                     hasLongName = true;
-                                    string namePart = GetFileName(p1);
-                                    longName = namePart + longName;
+                                    longName = GetFileName(p1) + longName;
                                 }
                                 else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                                 {
@@ -733,7 +722,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                             p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                             p_file.m_Name = p_file.m_Name + "." + System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                         }
-                                        p_file.m_Size = (UInt32)STEntry.SizeOfFile;
+                                        p_file.m_Size = STEntry.SizeOfFile;
                                         p_file.m_Name = removeInvalidChar(p_file.m_Name);
                                         p_file.m_CreateDateTime = GetDateTime(STEntry.CreateDate, STEntry.CreateTime);
                                         p_file.m_LastModifiedDateTime = GetDateTime(STEntry.ModifyDate, STEntry.ModifyTime);
@@ -746,14 +735,14 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                         m_objMediater.filefldname = p_file.m_Name;
                                         try
                                         {
-                                            UInt32 tempStart = 0;
+                                            UInt32 startCluster = 0;
                                             if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                             {
-                                                tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                                startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                             }
                                             else
                                             {
-                                                tempStart = Convert.ToUInt32(STEntry.Location);
+                                                startCluster = STEntry.Location;
                                             }
                                             if (STEntry.FileName[0] == 0xE5 || isDeleted == true)
                                             {
@@ -768,7 +757,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                                   dt.m_SequenceNo.ToString(),
                                                                                   dt.m_ParentNode.FullPath, 
                                                                                   true, 
-                                                                                  tempStart.ToString(),
+                                                                                  startCluster.ToString(),
                                                                                   m_objThreadParam.drive,
 																				  false
                                 });
@@ -786,7 +775,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                                   dt.m_SequenceNo.ToString(),
                                                                                   dt.m_ParentNode.FullPath, 
                                                                                   false, 
-                                                                                  tempStart.ToString(),
+                                                                                  startCluster.ToString(),
                                                                                   m_objThreadParam.drive,
 																				  false
                                 });
@@ -859,13 +848,11 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                         Marshal.Copy(buffer, (int)totalOffset, p1, 32);
                         FATShortEntry STEntry;
 
-                        STEntry = new FATShortEntry();
                         STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                         if (STEntry.FileName[0] == 0x2E)
                         {
                             totalOffset = totalOffset + 32;
                             Marshal.Copy(buffer, (int)totalOffset, p1, 32);
-                            STEntry = new FATShortEntry();
                             STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                             totalOffset = totalOffset + 32;
                             if (STEntry.FileName[0] != 0x2E || STEntry.FileName[1] != 0x2E)
@@ -875,7 +862,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             else
                             {
                                 Marshal.Copy(buffer, (int)totalOffset, p1, 32);
-                                STEntry = new FATShortEntry();
                                 STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                             }
                         }
@@ -953,17 +939,17 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 }
                                 Dt.m_SequenceNo = m_SequenceNo;
                                 Dt.m_ParentNode = tnode;
-                                UInt32 tempStart = 0;
+                                UInt32 startCluster = 0;
                                 if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                 {
-                                    tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                    startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                 }
                                 else
                                 {
-                                    tempStart = Convert.ToUInt32(STEntry.Location);
+                                    startCluster = STEntry.Location;
                                 }
-                                Dt.m_StartCluster = tempStart;
-                                UInt64 DirectoryOffset = getOffsetFromClusterNo(tempStart);
+                                Dt.m_StartCluster = startCluster;
+                                UInt64 DirectoryOffset = getOffsetFromClusterNo(startCluster);
                                 m_allDIRMarkers.Add(DirectoryOffset);
                                 m_objSubDirectories.Enqueue(Dt);
                                 m_SequenceNo++;
@@ -971,8 +957,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             else if (STEntry.FileAttributes == 15)
                             {
                                 hasLongName = true;
-                                string namePart = GetFileName(p1);
-                                longName = namePart + longName;
+                                longName = GetFileName(p1) + longName;
                             }
                             else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                             {
@@ -998,7 +983,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                         p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                         p_file.m_Name = p_file.m_Name + "." + System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                     }
-                                    p_file.m_Size = (UInt32)STEntry.SizeOfFile;
+                                    p_file.m_Size = STEntry.SizeOfFile;
                                     p_file.m_Name = removeInvalidChar(p_file.m_Name);
                                     p_file.m_CreateDateTime = GetDateTime(STEntry.CreateDate, STEntry.CreateTime);
                                     p_file.m_LastModifiedDateTime = GetDateTime(STEntry.ModifyDate, STEntry.ModifyTime);
@@ -1007,14 +992,14 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                     {
                                         p_file.m_Type = p_file.m_Name.Substring(extnLen + 1, p_file.m_Name.Length - extnLen - 1);
                                     }
-                                    UInt32 tempStart = 0;
+                                    UInt32 startCluster = 0;
                                     if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                     {
-                                        tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                        startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                     }
                                     else
                                     {
-                                        tempStart = Convert.ToUInt32(STEntry.Location);
+                                        startCluster = STEntry.Location;
                                     }
                                     try
                                     {
@@ -1029,7 +1014,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                           p_rootNodeSeqNo,
                                                                           p_rootNode.FullPath, 
                                                                           true, 
-                                                                          tempStart.ToString(),
+                                                                          startCluster.ToString(),
                                                                           m_objThreadParam.drive,
 																          false
                         });
@@ -1117,14 +1102,12 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                         {
                             p1 = new IntPtr(tempBufferPtr);
                             Marshal.Copy(buffer, (int)totalOffset, p1, 32);
-                            STEntry = new FATShortEntry();
                             STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                             totalOffset = totalOffset + 32;
                             if (STEntry.FileName[0] == 0x2E)
                             {
                                 p1 = new IntPtr(tempBufferPtr);
                                 Marshal.Copy(buffer, (int)totalOffset, p1, 32);
-                                STEntry = new FATShortEntry();
                                 STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                                 totalOffset = totalOffset + 32;
                                 if (STEntry.FileName[0] != 0x2E || STEntry.FileName[1] != 0x2E)
@@ -1135,7 +1118,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 {
                                     p1 = new IntPtr(tempBufferPtr);
                                     Marshal.Copy(buffer, (int)totalOffset, p1, 32);
-                                    STEntry = new FATShortEntry();
                                     STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                                 }
                             }
@@ -1148,7 +1130,6 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                         {
                             p1 = new IntPtr(tempBufferPtr);
                             Marshal.Copy(buffer, (int)totalOffset, p1, 32);
-                            STEntry = new FATShortEntry();
                             STEntry = (FATShortEntry)Marshal.PtrToStructure(p1, typeof(FATShortEntry));
                         }
                         if (totalOffset > m_objThreadParam.sizeofPartition || (STEntry.FileName[0] == 0 && STEntry.FileAttributes == 0))
@@ -1196,17 +1177,17 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                 }
                                 baby_dt.m_SequenceNo = m_SequenceNo;
                                 baby_dt.m_ParentNode = tnode;
-                                UInt32 tempStart = 0;
+                                UInt32 startCluster = 0;
                                 if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                 {
-                                    tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                    startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                 }
                                 else
                                 {
-                                    tempStart = Convert.ToUInt32(STEntry.Location);
+                                    startCluster = STEntry.Location;
                                 }
-                                baby_dt.m_StartCluster = tempStart;
-                                UInt64 DirectoryOffset = getOffsetFromClusterNo(tempStart);
+                                baby_dt.m_StartCluster = startCluster;
+                                UInt64 DirectoryOffset = getOffsetFromClusterNo(startCluster);
                                 m_allDIRMarkers.Add(DirectoryOffset);
                                 m_objSubDirectories.Enqueue(baby_dt);
                                 m_SequenceNo++;
@@ -1214,8 +1195,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                             else if (STEntry.FileAttributes == 15)
                             {
                                 hasLongName = true;
-                                string namePart = GetFileName(p1);
-                                longName = namePart + longName;
+                                longName = GetFileName(p1) + longName;
                             }
                             else if ((STEntry.FileAttributes & 0x1) == 0x1 || (STEntry.FileAttributes & 0x2) == 0x2 || (STEntry.FileAttributes & 0x04) == 0x04 || (STEntry.FileAttributes & 0x20) == 0x20)
                             {
@@ -1241,7 +1221,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                         p_file.m_Name = System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileName, 0, 8).Replace("-", "")));
                                         p_file.m_Name = p_file.m_Name + "." + System.Text.Encoding.ASCII.GetString(StringToByteArray(System.BitConverter.ToString(STEntry.FileExtension, 0, 3).Replace("-", "")));
                                     }
-                                    p_file.m_Size = (UInt32)STEntry.SizeOfFile;
+                                    p_file.m_Size = STEntry.SizeOfFile;
                                     p_file.m_Name = removeInvalidChar(p_file.m_Name);
                                     p_file.m_CreateDateTime = GetDateTime(STEntry.CreateDate, STEntry.CreateTime);
                                     p_file.m_LastModifiedDateTime = GetDateTime(STEntry.ModifyDate, STEntry.ModifyTime);
@@ -1252,14 +1232,14 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                     }
                                     m_objMediater.fileorfld = true;
                                     m_objMediater.filefldname = p_file.m_Name;
-                                    UInt32 tempStart = 0;
+                                    UInt32 startCluster = 0;
                                     if (STEntry.HighBit[0] != 0 || STEntry.HighBit[1] != 0)
                                     {
-                                        tempStart = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
+                                        startCluster = addHigherByteToStartCluster(STEntry.HighBit, STEntry.Location);
                                     }
                                     else
                                     {
-                                        tempStart = Convert.ToUInt32(STEntry.Location);
+                                        startCluster = STEntry.Location;
                                     }
                                     m_objdtFiles.Rows.Add(new object[] { 
                                                                           null, 
@@ -1272,7 +1252,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
                                                                           dt.m_SequenceNo.ToString(), 
                                                                           dt.m_ParentNode.FullPath, 
                                                                           true, 
-                                                                          tempStart.ToString(),
+                                                                          startCluster.ToString(),
                                                                           m_objThreadParam.drive,
 																		  false
                         });
@@ -1478,9 +1458,9 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         private UInt64 getOffsetFromClusterNo(uint p_ClusterNo)
         {
             ulong BootSectors=0;
-            ulong ReservedSectors = Convert.ToUInt32(m_fat_boot_sector.ReservedSectorCount);
-            ulong sectorsPerFAT = Convert.ToUInt32(m_fat_boot_sector.SectorPerFAT.ToString());
-            ulong totalFATS = Convert.ToUInt16(m_fat_boot_sector.NumberOfFATS.ToString());
+            ulong ReservedSectors = m_fat_boot_sector.ReservedSectorCount;
+            ulong sectorsPerFAT = m_fat_boot_sector.SectorPerFAT;
+            ulong totalFATS = m_fat_boot_sector.NumberOfFATS;
             ulong bytespersect = BitConverter.ToUInt16(m_fat_boot_sector.BytePerSector, 0);
             ulong sectorPerCluster = Convert.ToUInt16(m_fat_boot_sector.SectorPerCluster);
             BootSectors=Convert.ToUInt64(m_objPartitionData.m_PartitionInfo.partitionOffset) + (((p_ClusterNo - 2) * sectorPerCluster) + (ReservedSectors + (sectorsPerFAT * totalFATS))) * bytespersect;
