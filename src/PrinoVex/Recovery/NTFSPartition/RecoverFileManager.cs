@@ -169,8 +169,8 @@ namespace PrinoVex.Recovery.NTFSPartition
 
 
 
-            int sectorOffset = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
-            uint bytespercluster = (uint)(sectorOffset * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
+            int bytesPerSector = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
+            uint bytespercluster = (uint)(bytesPerSector * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
 
 
             if (m_FATClusterList.Count == 0)
@@ -214,15 +214,15 @@ namespace PrinoVex.Recovery.NTFSPartition
             int loopcount = 0, WriteSize = 0;
 
             ulong temp = bytespercluster;
-            uint startsectorcount = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount);
+            uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
             uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
             uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
 
             for (; loopcount < m_FATClusterList.Count; loopcount++)
             {
                 ulong startSectorAddress = 0;
-                uint tempp = (uint)m_FATClusterList[loopcount];
-                startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (startsectorcount + (sectorPerFAT * fatCopies) + (tempp - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)(sectorOffset);
+                uint clusterNo = (uint)m_FATClusterList[loopcount];
+                startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (reservedSectors + (sectorPerFAT * fatCopies) + (clusterNo - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)(bytesPerSector);
                 if (ReadFileData(out bytesRead, startSectorAddress, bytespercluster))
                 {
                     fixed (byte* filebuffer = bytesRead)
@@ -367,15 +367,15 @@ namespace PrinoVex.Recovery.NTFSPartition
 
             ulong startSectorAddress = 0;
 
-            uint startsectorcount = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount);
+            uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
             uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
             uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
-            int sectorOffset = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
-            uint bytespercluster = (uint)(sectorOffset * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
+            int bytesPerSector = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
+            uint bytespercluster = (uint)(bytesPerSector * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
 
 
             actualFileSize = bytespercluster;
-            startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (startsectorcount + (sectorPerFAT * fatCopies) + (p_StartClusterNo - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)(sectorOffset);
+            startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (reservedSectors + (sectorPerFAT * fatCopies) + (p_StartClusterNo - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)(bytesPerSector);
 
 
             while (actualFileSize <= p_size)
@@ -459,7 +459,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                 tempP = tempP.Replace("\\.\\","\\");
 
 
-                filename = checkfileExists(filename);
+                filename = replaceInvalidFileNameChars(filename);
 
                 fileHandle = CreateFile(tempP + filename,GENERIC_WRITE,SHARE_WRITE_MODE,
                                         System.IntPtr.Zero, CREATE_ALWAYS_MODE,
@@ -491,7 +491,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                         }
                     }
 
-                    filename = checkfileExists(filename);
+                    filename = replaceInvalidFileNameChars(filename);
                     fileHandle = CreateFile(newPath + filename, GENERIC_WRITE,SHARE_WRITE_MODE,
                                           System.IntPtr.Zero, CREATE_ALWAYS_MODE,
                                           NO_FLAGS,
@@ -657,10 +657,10 @@ namespace PrinoVex.Recovery.NTFSPartition
 			
 				unsafe
 				{
-					byte[] bootextects = new byte[512];
+					byte[] bootSector = new byte[512];
 					int dwBytesRead;  
 				
-					fixed(byte *pread = bootextects)
+					fixed(byte *pread = bootSector)
 					{
                         if (!m_useWMI)
                         {
@@ -670,7 +670,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 						BOOTSECTOR m_bootStruct = new BOOTSECTOR();
 						ReadFile(mdriveHandle, pread, 512, &dwBytesRead, 0);
 						IntPtr pAdd = new IntPtr(pread);
-						Marshal.Copy(bootextects,0,pAdd,84);
+						Marshal.Copy(bootSector,0,pAdd,84);
 						m_bootStruct = (BOOTSECTOR)Marshal.PtrToStructure(pAdd, typeof(BOOTSECTOR));
 						UInt64 MFT_offset = Convert.ToUInt64(m_bootStruct.lng_MFTOffset);
 						{
@@ -852,7 +852,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                     }
 
 
-                                                    fname = checkfileExists(fname);
+                                                    fname = replaceInvalidFileNameChars(fname);
 
                                                     IntPtr FileResident = CreateFile(tempPath + fname, GENERIC_WRITE, SHARE_WRITE_MODE,
                                                                                                                 System.IntPtr.Zero, CREATE_ALWAYS_MODE,
@@ -884,7 +884,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                         }
 
 
-                                                        fname = checkfileExists(fname);
+                                                        fname = replaceInvalidFileNameChars(fname);
 
                                                         FileResident = CreateFile(newPath + fname, GENERIC_WRITE, SHARE_WRITE_MODE,
                                                                                                                     System.IntPtr.Zero, CREATE_ALWAYS_MODE,
@@ -949,7 +949,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                 {
                                     try
                                     {
-                                        UInt64 aa = 0;
+                                        UInt64 runOffset = 0;
                                         UInt64 cLcn = 0;
                                         UInt64 count = 0;
 
@@ -959,42 +959,41 @@ namespace PrinoVex.Recovery.NTFSPartition
                                         
                                         while (true)
                                         {
-                                            byte ch = 0;
-                                            ch = b2[MoveBytes];
+                                            byte ch = b2[MoveBytes];
                                             MoveBytes++;
                                             if (!Convert.ToBoolean(ch))
                                                 break;
-                                            byte Offsetsize = Convert.ToByte(ch & 15);
-                                            byte Sizesize = Convert.ToByte((ch & 240) >> 4);
-                                            if (Offsetsize > sizeof(ulong) || Sizesize > sizeof(ulong))
+                                            byte lengthSize = Convert.ToByte(ch & 15);
+                                            byte offsetSize = Convert.ToByte((ch & 240) >> 4);
+                                            if (lengthSize > sizeof(ulong) || offsetSize > sizeof(ulong))
                                                 break;
                                             ulong n64dataRunLen = 0;
 
                                             IntPtr p = new IntPtr(&n64dataRunLen);
-                                            Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(Offsetsize));
+                                            Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(lengthSize));
 
-                                            MoveBytes += Offsetsize;
+                                            MoveBytes += lengthSize;
 
-                                            aa = 0;
+                                            runOffset = 0;
 
-                                            p = new IntPtr(&aa);
-                                            if (Sizesize > 0)
+                                            p = new IntPtr(&runOffset);
+                                            if (offsetSize > 0)
                                             {
-                                                Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(Sizesize));
-                                                byte[] bytesToCont = new byte[(int)Sizesize];
-                                                fixed (byte* con = bytesToCont)
+                                                Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(offsetSize));
+                                                byte[] offsetBytes = new byte[offsetSize];
+                                                fixed (byte* con = offsetBytes)
                                                 {
                                                     p = new IntPtr(con);
-                                                    Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(Sizesize));
+                                                    Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(offsetSize));
                                                 }
-                                                MoveBytes += Sizesize;
-                                                if (bytesToCont[Sizesize - 1] > 0x7f)
+                                                MoveBytes += offsetSize;
+                                                if (offsetBytes[offsetSize - 1] > 0x7f)
                                                 {
-                                                    aa = calNegDataRunOffset(bytesToCont, aa);
-                                                    cLcn -= aa;
+                                                    runOffset = calNegDataRunOffset(offsetBytes, runOffset);
+                                                    cLcn -= runOffset;
                                                 }
                                                 else
-                                                    cLcn += aa;
+                                                    cLcn += runOffset;
                                                 DataRun obj = new DataRun();
                                                 obj.m_SizeinBytes = (uint)n64dataRunLen * m_clustersize * m_BytesPerSector;
                                                 obj.m_StartOffset = (cLcn * m_BytesPerSector * m_clustersize) + objThdParam.m_partOffset;
@@ -1159,7 +1158,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             return p_ulOffset;
         }
  
-         private string checkfileExists(string  p_file)
+         private string replaceInvalidFileNameChars(string  p_file)
         {
             char[] invalidFileChar = Path.GetInvalidFileNameChars();
                                 
@@ -1246,10 +1245,10 @@ namespace PrinoVex.Recovery.NTFSPartition
                  {
                      unsafe
                      {
-                         byte[] bootextects = new byte[512];
+                         byte[] bootSector = new byte[512];
                          int dwBytesRead;
 
-                         fixed (byte* pread = bootextects)
+                         fixed (byte* pread = bootSector)
                          {
                              if (!m_useWMI)
                              {
@@ -1259,7 +1258,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                              BOOTSECTOR m_bootStruct = new BOOTSECTOR();
                              ReadFile(mdriveHandle, pread, 512, &dwBytesRead, 0);
                              IntPtr pAdd = new IntPtr(pread);
-                             Marshal.Copy(bootextects, 0, pAdd, 84);
+                             Marshal.Copy(bootSector, 0, pAdd, 84);
                              m_bootStruct = (BOOTSECTOR)Marshal.PtrToStructure(pAdd, typeof(BOOTSECTOR));
                              UInt64 MFT_offset = Convert.ToUInt64(m_bootStruct.lng_MFTOffset);
                              
@@ -1312,8 +1311,8 @@ namespace PrinoVex.Recovery.NTFSPartition
 
 
 
-            int sectorOffset = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
-          uint  bytepercent = (uint)(sectorOffset * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
+            int bytesPerSector = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
+          uint  bytespercluster = (uint)(bytesPerSector * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
 
 
             if (m_FATClusterList.Count == 0)
@@ -1322,13 +1321,13 @@ namespace PrinoVex.Recovery.NTFSPartition
             }
             if (m_FATClusterList.Count == 1)
             {
-                if (p_size > bytepercent)
+                if (p_size > bytespercluster)
                 {
                     return false;
                 }
             }
 
-            if ((ulong)(m_FATClusterList.Count * (long)bytepercent) < p_size)
+            if ((ulong)(m_FATClusterList.Count * (long)bytespercluster) < p_size)
             {
                 return false;
             }
@@ -1360,32 +1359,32 @@ namespace PrinoVex.Recovery.NTFSPartition
             byte[] clusterData;
             int loopcount = 0, WriteSize = 0;
 
-            ulong temp = bytepercent;
+            ulong temp = bytespercluster;
 
-            UInt32 tempp;
-            uint startsectorcount = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount);
+            UInt32 clusterNo;
+            uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
             uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
             uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
 
             while (loopcount < m_FATClusterList.Count && !chthreadflag)
             {
                 ulong startSectorAddress = 0;
-                tempp = (uint)m_FATClusterList[loopcount];
-                startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (startsectorcount + (sectorPerFAT * fatCopies) + (tempp - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)sectorOffset;
-                if (ReadFileData(out clusterData, startSectorAddress, bytepercent))
+                clusterNo = (uint)m_FATClusterList[loopcount];
+                startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (reservedSectors + (sectorPerFAT * fatCopies) + (clusterNo - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)bytesPerSector;
+                if (ReadFileData(out clusterData, startSectorAddress, bytespercluster))
                 {
                     fixed (byte* filebuffer = clusterData)
                     {
                         if (temp <= p_size)
                         {
-                            WriteFile(fileHandle, filebuffer, (int)bytepercent, &WriteSize, 0);
-                            temp += bytepercent;
+                            WriteFile(fileHandle, filebuffer, (int)bytespercluster, &WriteSize, 0);
+                            temp += bytespercluster;
 
 
                         }
                         else
                         {
-                            int bytesToCopy = (int)(p_size - (temp - bytepercent));
+                            int bytesToCopy = (int)(p_size - (temp - bytespercluster));
                             WriteFile(fileHandle, filebuffer, bytesToCopy, &WriteSize, 0);
 
                         }
@@ -1462,14 +1461,14 @@ namespace PrinoVex.Recovery.NTFSPartition
 
             ulong startSectorAddress = 0;
 
-            uint startsectorcount = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount);
+            uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
             uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
             uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
 
-            int sectorOffset = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
-            startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (startsectorcount + (sectorPerFAT * fatCopies) + (p_StartClusterNo - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)(sectorOffset);
+            int bytesPerSector = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
+            startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (reservedSectors + (sectorPerFAT * fatCopies) + (p_StartClusterNo - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)(bytesPerSector);
             
-            uint bytespercluster = (uint)(sectorOffset * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
+            uint bytespercluster = (uint)(bytesPerSector * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
             actualFileSize = bytespercluster;
 
             while (actualFileSize <= p_size && !chthreadflag)
