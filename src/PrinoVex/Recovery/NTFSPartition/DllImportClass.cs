@@ -13,6 +13,11 @@ namespace PrinoVex.Recovery.NTFSPartition
         public const uint GENERIC_WRITE = 0x40000000;
         private const uint FILE_BEGIN = 0;
         private const uint FILE_CURRENT = 1;
+        protected const uint SHARE_READ_MODE = 1u;
+        protected const uint SHARE_WRITE_MODE = 2u;
+        protected const uint CREATE_ALWAYS_MODE = 2u;
+        protected const uint OPEN_EXISTING_MODE = 3u;
+        protected const uint NO_FLAGS = 0u;
 
         protected static string DIALOGCAPTION
         {
@@ -55,7 +60,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         //p_count bytes of the file or device from p_offset on; null when it cannot be opened
         public static unsafe byte[] ReadBytes(string p_path, UInt64 p_offset, int p_count)
         {
-            IntPtr handle = CreateFile(p_path, GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            IntPtr handle = CreateFile(p_path, GENERIC_READ, SHARE_READ_MODE, IntPtr.Zero, OPEN_EXISTING_MODE, NO_FLAGS, IntPtr.Zero);
             if (handle.ToInt64() == -1)
             {
                 return null;

@@ -36,12 +36,6 @@ namespace PrinoVex.Recovery.NTFSPartition
         public static event FileFldFound stopPrg;
         public static log4net.ILog m_objLogFile = log4net.LogManager.GetLogger(" class"); 
 
-        private const uint SHARE_READ_MODE = 1u;
-        private const uint SHARE_WRITE_MODE = 2u;
-        private const uint CREATE_ALWAYS_MODE = 2u;
-        private const uint OPEN_EXISTING_MODE = 3u;
-        private const uint NO_FLAGS = 0u;
-
        	public RecoverFileManager()
 		{
 		}

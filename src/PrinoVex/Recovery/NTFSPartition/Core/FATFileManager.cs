@@ -140,7 +140,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         public unsafe bool ScanPartition(string p_partitionname, string p_drive, string p_offset, TreeView p_DirStruct, DataGridView p_dgfilelist, bool p_showDeletedItems, string p_sizeofPartition)
         {
             m_driveName = p_drive;
-            IntPtr hDevice = DllImportClass.CreateFile(p_drive, GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            IntPtr hDevice = DllImportClass.CreateFile(p_drive, GENERIC_READ, SHARE_READ_MODE, IntPtr.Zero, OPEN_EXISTING_MODE, NO_FLAGS, IntPtr.Zero);
             Thread threadInstance;
             NodeData objTreeNode;
             TreeNode p_parentNode;
@@ -1385,7 +1385,7 @@ namespace PrinoVex.Recovery.NTFSPartition.Core{
         {
             p_buffer = new byte[p_readbytes];
 
-            IntPtr hFile = DllImportClass.CreateFile(m_driveName, GENERIC_READ, 1, IntPtr.Zero, 3, 0, IntPtr.Zero);
+            IntPtr hFile = DllImportClass.CreateFile(m_driveName, GENERIC_READ, SHARE_READ_MODE, IntPtr.Zero, OPEN_EXISTING_MODE, NO_FLAGS, IntPtr.Zero);
             if (hFile.ToInt32() == -1)
             {
                 string message = new Win32Exception(Marshal.GetLastWin32Error()).Message;
