@@ -163,7 +163,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             PartitionData data = new PartitionData(partition, Mode);
             m_tabStrip.AddTab(new FATabStripItem(partition.Name + ": " + partition.Type, data));
             SerializeData saved = new SerializeData(@"\\.\" + partition.Name);
-            if (saved.CheckScanedFiles() && Util.ShowAlert(Message.CAPTION, "This partition was scanned and saved before. Load the saved scan?", Choice.YESNO) == DialogResult.Yes)
+            if (saved.CheckScannedFiles() && Util.ShowAlert(Message.CAPTION, "This partition was scanned and saved before. Load the saved scan?", Choice.YESNO) == DialogResult.Yes)
             {
                 data.LoadScan(saved);
             }

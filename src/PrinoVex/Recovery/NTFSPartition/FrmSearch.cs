@@ -66,7 +66,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             m_results.DataSource = m_objPartData.filterFiles("[File Name] LIKE '%" + name + "%'");
         }
 
-        public void funfilePreview(string p_path)
+        public void previewFile(string p_path)
         {
             m_objPartData.previewFile(p_path);
         }

@@ -28,7 +28,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         public string m_partName;
         public UInt64 m_offset;
         public PartitionData m_objpartData;
-        public FrmSearch m_objSerach;
+        public FrmSearch m_objSearch;
         public bool m_threadFlag;
         public string m_tempfilename;
         public UInt64 m_partOffset;
@@ -42,7 +42,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         public ReadByteData(string p_device, UInt64 p_offset, FrmSearch p_objSearch, bool p_extract, string p_folder, UInt64 p_partOffset)
             : this(p_device, p_offset, p_extract, p_folder, p_partOffset)
         {
-            m_objSerach = p_objSearch;
+            m_objSearch = p_objSearch;
         }
 
         private ReadByteData(string p_device, UInt64 p_offset, bool p_extract, string p_folder, UInt64 p_partOffset)

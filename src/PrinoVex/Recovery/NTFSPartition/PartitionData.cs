@@ -97,7 +97,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         internal void LoadScan(SerializeData p_saved)
         {
             p_saved.DeserializeTreeView(m_treeView, p_saved.fileName);
-            m_dtFiles = p_saved.DeSerailizeDataTable(@"\\.\" + m_PartitionInfo.Name, p_saved.fileName, this);
+            m_dtFiles = p_saved.DeserializeDataTable(@"\\.\" + m_PartitionInfo.Name, p_saved.fileName, this);
             if (m_PartitionInfo.Type != "NTFS")
             {
                 m_objFAT = new FATFileManager(m_dtFiles, this);

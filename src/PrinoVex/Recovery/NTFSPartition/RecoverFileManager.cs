@@ -435,7 +435,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             if(m_objMediater.objcurrPData!=null)
                 m_objMediater.objcurrPData.previewFile(m_objMediater.tempfilename);
             else
-                m_objMediater.objSearch.funfilePreview(m_objMediater.tempfilename);
+                m_objMediater.objSearch.previewFile(m_objMediater.tempfilename);
 
         }
 
@@ -902,7 +902,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                 if (objThdParam.m_objpartData != null)
                                                     m_objMediater.setFileName(tempPath + fname, objThdParam.m_objpartData);
                                                 else
-                                                    m_objMediater.setFileName(tempPath + fname, objThdParam.m_objSerach);
+                                                    m_objMediater.setFileName(tempPath + fname, objThdParam.m_objSearch);
 
                                                 if (!objThdParam.m_threadFlag)
                                                 {
@@ -1031,7 +1031,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                         if (objThdParam.m_objpartData != null)
                                             m_objMediater.setFileName(tempPath + fname, objThdParam.m_objpartData);
                                         else
-                                            m_objMediater.setFileName(tempPath + fname, objThdParam.m_objSerach);
+                                            m_objMediater.setFileName(tempPath + fname, objThdParam.m_objSearch);
 
                                         if (!objThdParam.m_threadFlag)
                                         {

@@ -60,7 +60,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             }
         }
 
-        #region CheckScanedFiles...
+        #region CheckScannedFiles...
 
         /// <summary> 
         /// To check whether selected partition was already scanned or not...
@@ -68,7 +68,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         /// <returns>
         /// Boolean value whether the partition was scanned or not...
         /// </returns>
-        internal bool CheckScanedFiles()
+        internal bool CheckScannedFiles()
         {
             //// Creates a instance for FileInfo class...
 
@@ -88,7 +88,7 @@ namespace PrinoVex.Recovery.NTFSPartition
             return false;
         }
 
-        #endregion CheckScanedFiles...
+        #endregion CheckScannedFiles...
 
         #region SerializeTreeView...
 
@@ -214,18 +214,18 @@ namespace PrinoVex.Recovery.NTFSPartition
             p_dataTable.WriteXml(t_file);
             t_file.Close();
         }
-        internal DataTable DeSerailizeDataTable(string p_count, string p_fileName, PartitionData p_objPart)
+        internal DataTable DeserializeDataTable(string p_tableName, string p_fileName, PartitionData p_objPart)
         {
             try
             {
                 // Trims the name the same way as the constructor so the table name matches the
                 // saved file's stem.
-                if (p_count.Length > 4)
+                if (p_tableName.Length > 4)
                 {
-                    p_count = p_count.Remove(0, 4);
+                    p_tableName = p_tableName.Remove(0, 4);
                 }
 
-                DataTable p_datatable = new DataTable(p_count);
+                DataTable p_datatable = new DataTable(p_tableName);
                 m_objPart = p_objPart;
 
                 // Columns must be declared before ReadXml so values load with these types rather
