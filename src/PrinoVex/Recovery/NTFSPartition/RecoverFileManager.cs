@@ -156,7 +156,7 @@ namespace PrinoVex.Recovery.NTFSPartition
         unsafe bool previewUsingFATChain(string p_FileName, UInt32 p_StartClusterNo, UInt64 p_size)
         {
 
-            string tempPath = Application.StartupPath.ToString() + "\\temp\\sys_hdd_rec\\tempery.prinovex.files.";
+            string tempPath = Application.StartupPath + "\\temp\\sys_hdd_rec\\tempery.prinovex.files.";
             byte[] bytesRead;
 
             IntPtr fileHandle;
@@ -308,7 +308,7 @@ namespace PrinoVex.Recovery.NTFSPartition
            p_FileName= p_FileName.Replace(".EML", ".mht");
            p_FileName = p_FileName.Replace(".eml", ".mht");
 
-            string tempPath = Application.StartupPath.ToString() + "\\temp\\sys_hdd_rec\\tempery.prinovex.files.";
+            string tempPath = Application.StartupPath + "\\temp\\sys_hdd_rec\\tempery.prinovex.files.";
 
 
              m_objMediater.tempfilename = tempPath + p_FileName;
@@ -439,7 +439,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 
         }
 
-        public unsafe bool ReadRaw(UInt64 n64LCN, UInt64 dwLen1, byte cluster_size,
+        public unsafe bool ReadRaw(UInt64 n64LCN, UInt64 dwLen, byte cluster_size,
                                string drive_name, string tempP, string filename)
         {
             try
@@ -496,8 +496,8 @@ namespace PrinoVex.Recovery.NTFSPartition
                 {
                     byte[] bytesRead = null;
                     UInt64 startSectorAddress = 0;
-                    UInt64 tempStartAddr = 0;
-                    UInt64 actualFileSize1 = 0;
+                    UInt64 previousRunsSize = 0;
+                    UInt64 actualFileSize = 0;
                     DataRun objRun = null;
 
                     if (m_NTFSDataRuns.Count == 1)
@@ -506,10 +506,10 @@ namespace PrinoVex.Recovery.NTFSPartition
                         startSectorAddress = objRun.m_StartOffset;
                         bytesRead = null;
                         ReadFileData(out bytesRead, startSectorAddress, bytesToRead);
-                        actualFileSize1 += bytesToRead;
+                        actualFileSize += bytesToRead;
                         startSectorAddress += bytesToRead;
 
-                        while (actualFileSize1 <= dwLen1)
+                        while (actualFileSize <= dwLen)
                         {
                            
                             fixed (byte* filebuffer = bytesRead)
@@ -518,36 +518,36 @@ namespace PrinoVex.Recovery.NTFSPartition
                             }
                             bytesRead = null;
                             ReadFileData(out bytesRead, startSectorAddress, bytesToRead);
-                            actualFileSize1 += bytesToRead;
+                            actualFileSize += bytesToRead;
                             startSectorAddress += bytesToRead;
                             Application.DoEvents();
                         }
-                        if (actualFileSize1 > dwLen1)
+                        if (actualFileSize > dwLen)
                         {
                             fixed (byte* filebuffer = bytesRead)
                             {
-                                int bytesToCopy = (int)(dwLen1 % bytesToRead);
+                                int bytesToCopy = (int)(dwLen % bytesToRead);
                                 WriteFile(fileHandle, filebuffer, bytesToCopy, &dwBytesWrite, 0);
                             }
                         }
                     }
                     else
                     {
-                        actualFileSize1 = 0;
-                        tempStartAddr = 0;
+                        actualFileSize = 0;
+                        previousRunsSize = 0;
                         for (int i = 0; i < m_NTFSDataRuns.Count - 1; i++)
                         {
-                            actualFileSize1 = 0;
+                            actualFileSize = 0;
                             objRun = (DataRun)m_NTFSDataRuns[i];
                             startSectorAddress = objRun.m_StartOffset;
-                            tempStartAddr += objRun.m_SizeinBytes;
+                            previousRunsSize += objRun.m_SizeinBytes;
 
                             bytesRead = null;
 
                             ReadFileData(out bytesRead, startSectorAddress, bytesToRead);
-                            actualFileSize1 += bytesToRead;
+                            actualFileSize += bytesToRead;
                             startSectorAddress += bytesToRead;
-                            while (actualFileSize1 <= objRun.m_SizeinBytes)
+                            while (actualFileSize <= objRun.m_SizeinBytes)
                             {
                                 fixed (byte* filebuffer = bytesRead)
                                 {
@@ -555,11 +555,11 @@ namespace PrinoVex.Recovery.NTFSPartition
                                 }
                                 bytesRead = null;
                                 ReadFileData(out bytesRead, startSectorAddress, bytesToRead);
-                                actualFileSize1 += bytesToRead;
+                                actualFileSize += bytesToRead;
                                 startSectorAddress += bytesToRead;
                                 Application.DoEvents();
                             }
-                            if (actualFileSize1 > objRun.m_SizeinBytes)
+                            if (actualFileSize > objRun.m_SizeinBytes)
                             {
                                 fixed (byte* filebuffer = bytesRead)
                                 {
@@ -571,15 +571,15 @@ namespace PrinoVex.Recovery.NTFSPartition
                                 }
                             }
                         }
-                        actualFileSize1 = tempStartAddr;
+                        actualFileSize = previousRunsSize;
                         objRun = (DataRun)m_NTFSDataRuns[m_NTFSDataRuns.Count - 1];
                         startSectorAddress = objRun.m_StartOffset;
                         bytesRead = null;
 
                         ReadFileData(out bytesRead, startSectorAddress, bytesToRead);
-                        actualFileSize1 += bytesToRead;
+                        actualFileSize += bytesToRead;
                         startSectorAddress += bytesToRead;
-                        while (actualFileSize1 <= dwLen1)
+                        while (actualFileSize <= dwLen)
                         {
                             fixed (byte* filebuffer = bytesRead)
                             {
@@ -587,15 +587,15 @@ namespace PrinoVex.Recovery.NTFSPartition
                             }
                             bytesRead = null;
                             ReadFileData(out bytesRead, startSectorAddress, bytesToRead);
-                            actualFileSize1 += bytesToRead;
+                            actualFileSize += bytesToRead;
                             startSectorAddress += bytesToRead;
                             Application.DoEvents();
                         }
-                        if (actualFileSize1 > dwLen1)
+                        if (actualFileSize > dwLen)
                         {
                             fixed (byte* filebuffer = bytesRead)
                             {
-                                int bytesToCopy = (int)(dwLen1 - (actualFileSize1 - bytesToRead));
+                                int bytesToCopy = (int)(dwLen - (actualFileSize - bytesToRead));
                                 if (bytesToCopy != 0)
                                 {
                                     WriteFile(fileHandle, filebuffer, bytesToCopy, &dwBytesWrite, 0);
@@ -658,7 +658,7 @@ namespace PrinoVex.Recovery.NTFSPartition
 					{
                         if (!m_useWMI)
                         {
-                            moveptr(mdriveHandle, Convert.ToUInt64(m_partoffset));
+                            moveptr(mdriveHandle, m_partoffset);
                         }
 						
 						BOOTSECTOR m_bootStruct = new BOOTSECTOR();
@@ -677,11 +677,11 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                            if (m_useWMI)
                            {
-                                readObj = new ReadByteData(m_partName, fileindex, m_partData, extractFlag, t_Path, Convert.ToUInt64(m_partoffset));
+                                readObj = new ReadByteData(m_partName, fileindex, m_partData, extractFlag, t_Path, m_partoffset);
                            }
                            else
                            {
-                               readObj = new ReadByteData(m_driveName, fileindex, m_partData, extractFlag, t_Path, Convert.ToUInt64(m_partoffset));
+                               readObj = new ReadByteData(m_driveName, fileindex, m_partData, extractFlag, t_Path, m_partoffset);
                            }
 							
 							lock(this)
@@ -742,20 +742,20 @@ namespace PrinoVex.Recovery.NTFSPartition
 					m_FileIndex = objThdParam.m_offset;
 					
 					fname ="";
-                    string tempPath = Application.StartupPath.ToString() + "\\temp\\sys_hdd_rec\\tempery.prinovex.files.";
+                    string tempPath = Application.StartupPath + "\\temp\\sys_hdd_rec\\tempery.prinovex.files.";
                     if (objThdParam.m_threadFlag)
                     {
                         tempPath = objThdParam.m_tempfilename;
                     }
 					moveptr(hDrive,m_FileIndex);
 					byte[] bytes = new byte[1024]; 
-                    byte[] b2 = new byte[1024]; 
+                    byte[] recordCopy = new byte[1024]; 
 					int dwBytesRead;
 					fixed(byte *pread = bytes)
 					{
                         NTFS_MFT_FILE m_mftRecord = new NTFS_MFT_FILE();
                         ReadFile(hDrive, pread, 1024, &dwBytesRead, 0);
-                        bytes.CopyTo(b2,0);
+                        bytes.CopyTo(recordCopy,0);
 						CloseHandle(hDrive);
 						IntPtr pAdd = new IntPtr(pread);
 						Marshal.Copy(bytes,0,pAdd,84);
@@ -834,7 +834,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                 IntPtr fileAttr_reser_sh = new IntPtr(np);
                                                 m_mftAttribs = (NTFS_ATTRIBUTE)Marshal.PtrToStructure(pAdd, typeof(NTFS_ATTRIBUTE));
                                                 int residentCopyLength = Math.Min(Convert.ToInt32(m_mftAttribs.attr.resident.dwLength), data.Length);
-                                                if (copyData(b2, Convert.ToInt16(MoveBytes) + m_mftAttribs.attr.resident.wAttrOffset, data, residentCopyLength) == false)
+                                                if (copyData(recordCopy, Convert.ToInt16(MoveBytes) + m_mftAttribs.attr.resident.wAttrOffset, data, residentCopyLength) == false)
                                                 {
                                                     Marshal.Copy(bytes, Convert.ToInt16(MoveBytes) + m_mftAttribs.attr.resident.wAttrOffset, fileAttr_reser_sh, residentCopyLength);
                                                 }
@@ -947,13 +947,13 @@ namespace PrinoVex.Recovery.NTFSPartition
                                         UInt64 cLcn = 0;
                                         UInt64 count = 0;
 
-                                        b2 = RemoveSequenceNoFromBuffer(b2);
+                                        recordCopy = RemoveSequenceNoFromBuffer(recordCopy);
                                         MoveBytes += m_mftAttribs.attr.non_resident.wDatarunOffset;
 
                                         
                                         while (true)
                                         {
-                                            byte ch = b2[MoveBytes];
+                                            byte ch = recordCopy[MoveBytes];
                                             MoveBytes++;
                                             if (!Convert.ToBoolean(ch))
                                                 break;
@@ -964,7 +964,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                             ulong n64dataRunLen = 0;
 
                                             IntPtr p = new IntPtr(&n64dataRunLen);
-                                            Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(lengthSize));
+                                            Marshal.Copy(recordCopy, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(lengthSize));
 
                                             MoveBytes += lengthSize;
 
@@ -973,12 +973,12 @@ namespace PrinoVex.Recovery.NTFSPartition
                                             p = new IntPtr(&runOffset);
                                             if (offsetSize > 0)
                                             {
-                                                Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(offsetSize));
+                                                Marshal.Copy(recordCopy, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(offsetSize));
                                                 byte[] offsetBytes = new byte[offsetSize];
                                                 fixed (byte* con = offsetBytes)
                                                 {
                                                     p = new IntPtr(con);
-                                                    Marshal.Copy(b2, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(offsetSize));
+                                                    Marshal.Copy(recordCopy, Convert.ToInt16(MoveBytes), p, Convert.ToInt32(offsetSize));
                                                 }
                                                 MoveBytes += offsetSize;
                                                 if (offsetBytes[offsetSize - 1] > 0x7f)
@@ -1246,7 +1246,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                          {
                              if (!m_useWMI)
                              {
-                                 moveptr(mdriveHandle, Convert.ToUInt64(m_partoffset));
+                                 moveptr(mdriveHandle, m_partoffset);
                              }
 
                              BOOTSECTOR m_bootStruct = new BOOTSECTOR();
@@ -1265,11 +1265,11 @@ namespace PrinoVex.Recovery.NTFSPartition
 
                                  if (m_useWMI)
                                  {
-                                     readObj = new ReadByteData(m_partName, fileindex, obj, false, t_Path, Convert.ToUInt64(m_partoffset));
+                                     readObj = new ReadByteData(m_partName, fileindex, obj, false, t_Path, m_partoffset);
                                  }
                                  else
                                  {
-                                     readObj = new ReadByteData(m_driveName, fileindex, obj, false, t_Path, Convert.ToUInt64(m_partoffset));
+                                     readObj = new ReadByteData(m_driveName, fileindex, obj, false, t_Path, m_partoffset);
                                  }
 
                                  lock (this)
