@@ -209,8 +209,8 @@ namespace PrinoVex.Recovery.NTFSPartition
 
             ulong temp = bytespercluster;
             uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
-            uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
-            uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
+            uint sectorPerFAT = m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT;
+            uint fatCopies = m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS;
 
             for (; loopcount < m_FATClusterList.Count; loopcount++)
             {
@@ -362,8 +362,8 @@ namespace PrinoVex.Recovery.NTFSPartition
             ulong startSectorAddress = 0;
 
             uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
-            uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
-            uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
+            uint sectorPerFAT = m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT;
+            uint fatCopies = m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS;
             int bytesPerSector = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
             uint bytespercluster = (uint)(bytesPerSector * Convert.ToInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster));
 
@@ -481,7 +481,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                 }
                             }
                             newPath = newPath + (fullPath[i] + "\\");
-                            bool ct = CreateDirectory(newPath, System.IntPtr.Zero);
+                            CreateDirectory(newPath, System.IntPtr.Zero);
                         }
                     }
 
@@ -873,7 +873,7 @@ namespace PrinoVex.Recovery.NTFSPartition
                                                                     }
                                                                 }
                                                                 newPath = newPath + (fullPath[p] + "\\");
-                                                                bool cb = CreateDirectory(newPath, System.IntPtr.Zero);
+                                                                CreateDirectory(newPath, System.IntPtr.Zero);
                                                             }
                                                         }
 
@@ -1357,8 +1357,8 @@ namespace PrinoVex.Recovery.NTFSPartition
 
             UInt32 clusterNo;
             uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
-            uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
-            uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
+            uint sectorPerFAT = m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT;
+            uint fatCopies = m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS;
 
             while (loopcount < m_FATClusterList.Count && !chthreadflag)
             {
@@ -1456,8 +1456,8 @@ namespace PrinoVex.Recovery.NTFSPartition
             ulong startSectorAddress = 0;
 
             uint reservedSectors = m_partData.m_objFAT.m_fat_boot_sector.ReservedSectorCount;
-            uint sectorPerFAT = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT.ToString());
-            uint fatCopies = Convert.ToUInt32(m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS.ToString());
+            uint sectorPerFAT = m_partData.m_objFAT.m_fat_boot_sector.SectorPerFAT;
+            uint fatCopies = m_partData.m_objFAT.m_fat_boot_sector.NumberOfFATS;
 
             int bytesPerSector = System.BitConverter.ToInt16(m_partData.m_objFAT.m_fat_boot_sector.BytePerSector, 0);
             startSectorAddress = Convert.ToUInt64(m_partData.m_PartitionInfo.partitionOffset) + (reservedSectors + (sectorPerFAT * fatCopies) + (p_StartClusterNo - 2) * Convert.ToUInt16(m_partData.m_objFAT.m_fat_boot_sector.SectorPerCluster)) * (ushort)(bytesPerSector);
